@@ -1,0 +1,211 @@
+using Unity.Burst;
+using Unity.Collections;
+using Unity.Mathematics;
+using Unity.Jobs;
+using UnityEngine;
+
+namespace IndirectRendering.Burst
+{
+    [BurstCompile]
+    public struct MarkVisibleBatchesJob : IJobParallelFor
+    {
+        [ReadOnly] public NativeArray<BatchCullCell> Cells;
+        [ReadOnly] public NativeArray<BatchCullEntry> Entries;
+        [ReadOnly] public NativeArray<BatchCullView> Views;
+        [ReadOnly] public NativeArray<float4> Planes;
+        [ReadOnly] public NativeArray<byte> BatchFlags;
+        [ReadOnly] public int CellCount;
+        [ReadOnly] public int BatchCount;
+
+        // Each view writes only its own row, so writes from distinct views never overlap.
+        [NativeDisableParallelForRestriction] public NativeArray<BatchDraw> Draws;
+        [NativeDisableParallelForRestriction] public NativeArray<int> DrawCounts;
+        [NativeDisableParallelForRestriction] public NativeArray<BatchDraw> RowBounds;
+
+        /// <summary>
+        /// One Execute per view. Results go to row view.Row.
+        /// </summary>
+        public void Execute(int viewIndex)
+        {
+            var view = Views[viewIndex];
+            // Temp buffers per view, sized BatchCount. They start uninitialized and are filled
+            // below.
+            var accumulatedBoundsMinimum = new NativeArray<float3>
+            (
+                BatchCount,
+                Unity.Collections.Allocator.Temp,
+                NativeArrayOptions.UninitializedMemory
+            );
+            var accumulatedBoundsMaximum = new NativeArray<float3>
+            (
+                BatchCount,
+                Unity.Collections.Allocator.Temp,
+                NativeArrayOptions.UninitializedMemory
+            );
+
+            for (var batchIndex = 0; batchIndex < BatchCount; batchIndex++)
+            {
+                // With min at MaxValue and max at MinValue, min.x > max.x marks a batch that no
+                // entry reached.
+                accumulatedBoundsMinimum[batchIndex] = new float3(float.MaxValue);
+                accumulatedBoundsMaximum[batchIndex] = new float3(float.MinValue);
+            }
+
+            var sphereCenter = view.Sphere.xyz;
+            var sphereRadiusSquared = view.Sphere.w * view.Sphere.w;
+            for (var cellOffset = 0; cellOffset < CellCount; cellOffset++)
+            {
+                var cell = Cells[cellOffset];
+                if (!IntersectsView(
+                        view,
+                        sphereCenter,
+                        sphereRadiusSquared,
+                        cell.Center,
+                        cell.Extents
+                    ))
+                {
+                    continue;
+                }
+
+                // Nearest and farthest distance from LodOrigin to the cell box. Offset (5,0,0)
+                // with extents (2,2,2) gives 3 and about 7.55.
+                var offset = math.abs(cell.Center - view.LodOrigin);
+                var minimumDistance = math.length(math.max(offset - cell.Extents, 0.0f));
+                var maximumDistance = math.length(offset + cell.Extents);
+                var entryEnd = cell.EntryStart + cell.EntryCount;
+                for (var entryIndex = cell.EntryStart; entryIndex < entryEnd; entryIndex++)
+                {
+                    var entry = Entries[entryIndex];
+                    // An entry is skipped when the whole cell lies outside its [start, end) range
+                    // scaled by LodScale.
+                    if (maximumDistance < entry.MinimumStartDistance * view.LodScale
+                        || minimumDistance >= entry.MaximumEndDistance * view.LodScale)
+                    {
+                        continue;
+                    }
+
+                    // Entry min/max is turned into center/extents so the same test used for cells
+                    // applies.
+                    var entryCenter = (entry.BoundsMinimum + entry.BoundsMaximum) * 0.5f;
+                    var entryExtents = (entry.BoundsMaximum - entry.BoundsMinimum) * 0.5f;
+                    if (!IntersectsView(
+                            view,
+                            sphereCenter,
+                            sphereRadiusSquared,
+                            entryCenter,
+                            entryExtents
+                        ))
+                    {
+                        continue;
+                    }
+
+                    var batchIndex = entry.BatchIndex;
+                    accumulatedBoundsMinimum[batchIndex] = math.min(
+                        accumulatedBoundsMinimum[batchIndex],
+                        entry.BoundsMinimum
+                    );
+                    accumulatedBoundsMaximum[batchIndex] = math.max(
+                        accumulatedBoundsMaximum[batchIndex],
+                        entry.BoundsMaximum
+                    );
+                }
+            }
+
+            var drawStart = view.Row * BatchCount;
+            var drawCount = 0;
+            var rowBoundsBatch = -1;
+            var rowBoundsMinimum = new float3(float.MaxValue);
+            var rowBoundsMaximum = new float3(float.MinValue);
+            for (var batchIndex = 0; batchIndex < BatchCount; batchIndex++)
+            {
+                var minimum = accumulatedBoundsMinimum[batchIndex];
+                var maximum = accumulatedBoundsMaximum[batchIndex];
+                var flags = BatchFlags[batchIndex];
+                // A batch is skipped when no entry reached it or any required flag is missing.
+                if (minimum.x > maximum.x
+                    || (flags & view.RequiredFlags) != view.RequiredFlags)
+                {
+                    continue;
+                }
+
+                // Excluded batches still widen the row bounds and can be rowBoundsBatch, but they
+                // get no draw.
+                if (rowBoundsBatch < 0)
+                {
+                    rowBoundsBatch = batchIndex;
+                }
+
+                rowBoundsMinimum = math.min(rowBoundsMinimum, minimum);
+                rowBoundsMaximum = math.max(rowBoundsMaximum, maximum);
+                if ((flags & view.ExcludedFlags) != 0)
+                {
+                    continue;
+                }
+
+                // Each row holds up to BatchCount draws starting at Row * BatchCount, so Draws
+                // needs (largest Row + 1) * BatchCount slots.
+                Draws[drawStart + drawCount] = new BatchDraw
+                {
+                    Bounds = ToBounds(minimum, maximum),
+                    BatchIndex = batchIndex
+                };
+                drawCount++;
+            }
+
+            DrawCounts[view.Row] = drawCount;
+            // If no batch qualifies, BatchIndex is -1 and Bounds is default.
+            RowBounds[view.Row] = new BatchDraw
+            {
+                Bounds = rowBoundsBatch >= 0 ? ToBounds(rowBoundsMinimum, rowBoundsMaximum) : new Bounds(),
+                BatchIndex = rowBoundsBatch
+            };
+        }
+
+        /// <summary>
+        /// Bounds takes full size, not extents, so no halving here.
+        /// </summary>
+        static Bounds ToBounds(float3 minimum, float3 maximum)
+        {
+            return new Bounds(
+                ((minimum + maximum) * 0.5f),
+                (maximum - minimum)
+            );
+        }
+
+        bool IntersectsView(
+            BatchCullView view,
+            float3 sphereCenter,
+            float sphereRadiusSquared,
+            float3 center,
+            float3 extents)
+        {
+            // Per-axis gap from the box to the sphere center, clamped at 0. Sphere.w <= 0 turns
+            // the sphere test off.
+            var sphereDistance = math.max(math.abs(center - sphereCenter) - extents, 0.0f);
+            if (view.Sphere.w > 0.0f && math.lengthsq(sphereDistance) > sphereRadiusSquared)
+            {
+                return false;
+            }
+
+            return IntersectsPlanes(center, extents, view.PlaneStart, view.PlaneCount);
+        }
+
+        bool IntersectsPlanes(float3 center, float3 extents, int planeStart, int planeCount)
+        {
+            var planeEnd = planeStart + planeCount;
+            for (var planeIndex = planeStart; planeIndex < planeEnd; planeIndex++)
+            {
+                var plane = Planes[planeIndex];
+                // This is the box's projected radius on the normal. The box is rejected only when
+                // it lies wholly on the negative side. PlaneCount 0 accepts everything.
+                var radius = math.dot(math.abs(plane.xyz), extents);
+                if (math.dot(plane.xyz, center) + plane.w < -radius)
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+    }
+}
