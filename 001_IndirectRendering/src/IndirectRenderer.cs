@@ -454,7 +454,7 @@ namespace IndirectRendering
             // With multi-draw active, multi-draw casters are drawn by the multi-draw path. Shadow
             // rows therefore exclude them from per-batch draws, while plain views keep them.
             var shadowCasterFlags = multiDrawActive
-                ? BatchCullFlags.ExcludeMultiDrawShadowCaster
+                ? BatchCullFlags.MultiDrawCaster
                 : BatchCullFlags.None;
             var lodOrigin = (Vector3)cameraLodParameters;
             var lodScale = cameraLodParameters.w;
@@ -466,7 +466,7 @@ namespace IndirectRendering
                     0, BatchCullFlags.None, BatchCullFlags.None, -1, ref planeStart);
                 batchCullViews[DirectionalShadowCullRow] = CreateCullView(
                     shadowVolume.Planes, shadowVolume.PlaneCount, lodOrigin, lodScale,
-                    DirectionalShadowCullRow, BatchCullFlags.ShadowCastersOnly,
+                    DirectionalShadowCullRow, BatchCullFlags.ShadowCaster,
                     shadowCasterFlags, directionalCullingMask, ref planeStart);
             }
 
@@ -501,7 +501,7 @@ namespace IndirectRendering
                     PlaneCount = planeCount,
                     Row = viewRows[viewIndex],
                     RequiredFlags = view.ShadowCastersOnly
-                        ? BatchCullFlags.ShadowCastersOnly
+                        ? BatchCullFlags.ShadowCaster
                         : BatchCullFlags.None,
                     ExcludedFlags = shadowed ? shadowCasterFlags : BatchCullFlags.None,
                     CullingMask = shadowed ? shadowedLightViewMasks[viewIndex] : -1,
@@ -546,6 +546,42 @@ namespace IndirectRendering
         {
             batchCullFlagsDirtyStart = Mathf.Min(
                 batchCullFlagsDirtyStart, batchIndex);
+        }
+
+        /// <summary>
+        /// Refreshes the managed cull inputs from batchCullFlagsDirtyStart up, then fills all
+        /// batchCount entries of the native arrays, which EnsureCapacity may have re-created
+        /// uninitialised.
+        /// </summary>
+        private void UploadBatchCullFlags(Int32 batchCount)
+        {
+            if (batchCullFlagsSource.Length < batchCount)
+            {
+                var capacity = Mathf.NextPowerOfTwo(batchCount);
+                Array.Resize(ref batchCullFlagsSource, capacity);
+                Array.Resize(ref batchCullGroupsSource, capacity);
+                Array.Resize(ref batchCullLayerBitsSource, capacity);
+            }
+
+            for (var index = batchCullFlagsDirtyStart; index < batchCount; index++)
+            {
+                var runtimeBatch = runtimeBatches[index];
+                batchCullFlagsSource[index] =
+                    (runtimeBatch.ShadowEligible ? BatchCullFlags.ShadowCaster : BatchCullFlags.None) |
+                    (runtimeBatch.MultiDrawCaster ? BatchCullFlags.MultiDrawCaster : BatchCullFlags.None);
+                batchCullGroupsSource[index] =
+                    runtimeBatch.MultiDrawCaster ? runtimeBatch.MultiDrawGroup : -1;
+                batchCullLayerBitsSource[index] = 1 << runtimeBatch.ShadowRenderParams.layer;
+            }
+
+            batchCullFlagsDirtyStart = batchCount;
+            batchCullGroupCount = multiDrawCasters.Groups.Count;
+            NativeArrayX.EnsureCapacity(ref batchCullFlags, batchCount, 16);
+            NativeArrayX.EnsureCapacity(ref batchCullGroups, batchCount, 16);
+            NativeArrayX.EnsureCapacity(ref batchCullLayerBits, batchCount, 16);
+            NativeArray<BatchCullFlags>.Copy(batchCullFlagsSource, 0, batchCullFlags, 0, batchCount);
+            NativeArray<Int32>.Copy(batchCullGroupsSource, 0, batchCullGroups, 0, batchCount);
+            NativeArray<Int32>.Copy(batchCullLayerBitsSource, 0, batchCullLayerBits, 0, batchCount);
         }
 
         /// <summary>

@@ -13,14 +13,34 @@ namespace IndirectRendering.Burst
         [ReadOnly] public NativeArray<BatchCullEntry> Entries;
         [ReadOnly] public NativeArray<BatchCullView> Views;
         [ReadOnly] public NativeArray<float4> Planes;
-        [ReadOnly] public NativeArray<byte> BatchFlags;
+        [ReadOnly] public NativeArray<BatchCullFlags> BatchFlags;
+        /// <summary>
+        /// Multi-draw group of each batch, or -1.
+        /// </summary>
+        [ReadOnly] public NativeArray<int> BatchGroups;
+        /// <summary>
+        /// 1 &lt;&lt; layer of each batch, tested against the view's CullingMask.
+        /// </summary>
+        [ReadOnly] public NativeArray<int> BatchLayerBits;
         [ReadOnly] public int CellCount;
         [ReadOnly] public int BatchCount;
+        [ReadOnly] public int GroupCount;
 
         // Each view writes only its own row, so writes from distinct views never overlap.
         [NativeDisableParallelForRestriction] public NativeArray<BatchDraw> Draws;
         [NativeDisableParallelForRestriction] public NativeArray<int> DrawCounts;
         [NativeDisableParallelForRestriction] public NativeArray<BatchDraw> RowBounds;
+        /// <summary>
+        /// Row r's keys start at r * BatchCount, KeyCounts[r] of them, ascending: ~group for the
+        /// groups of kept batches with an excluded flag (group 1 → -2, before group 0 → -1), then
+        /// the index of every other kept batch.
+        /// </summary>
+        [NativeDisableParallelForRestriction] public NativeArray<int> Keys;
+        [NativeDisableParallelForRestriction] public NativeArray<int> KeyCounts;
+        /// <summary>
+        /// GroupCounts[r * GroupCount + g] counts the kept batches of group g in row r.
+        /// </summary>
+        [NativeDisableParallelForRestriction] public NativeArray<int> GroupCounts;
 
         /// <summary>
         /// One Execute per view. Results go to row view.Row.
@@ -77,9 +97,9 @@ namespace IndirectRendering.Burst
                 {
                     var entry = Entries[entryIndex];
                     // An entry is skipped when the whole cell lies outside its [start, end) range
-                    // scaled by LodScale.
-                    if (maximumDistance < entry.MinimumStartDistance * view.LodScale
-                        || minimumDistance >= entry.MaximumEndDistance * view.LodScale)
+                    // scaled by LodScale and widened by LodPadding on both sides.
+                    if (maximumDistance < entry.MinimumStartDistance * view.LodScale - view.LodPadding
+                        || minimumDistance >= entry.MaximumEndDistance * view.LodScale + view.LodPadding)
                     {
                         continue;
                     }
@@ -116,16 +136,32 @@ namespace IndirectRendering.Burst
             var rowBoundsBatch = -1;
             var rowBoundsMinimum = new float3(float.MaxValue);
             var rowBoundsMaximum = new float3(float.MinValue);
+            var groupStart = view.Row * GroupCount;
+            for (var group = 0; group < GroupCount; group++)
+            {
+                GroupCounts[groupStart + group] = 0;
+            }
+
             for (var batchIndex = 0; batchIndex < BatchCount; batchIndex++)
             {
                 var minimum = accumulatedBoundsMinimum[batchIndex];
                 var maximum = accumulatedBoundsMaximum[batchIndex];
                 var flags = BatchFlags[batchIndex];
-                // A batch is skipped when no entry reached it or any required flag is missing.
+                // A batch is skipped when no entry reached it, any required flag is missing, or
+                // its layer is outside the view's culling mask.
                 if (minimum.x > maximum.x
-                    || (flags & view.RequiredFlags) != view.RequiredFlags)
+                    || (flags & view.RequiredFlags) != view.RequiredFlags
+                    || (BatchLayerBits[batchIndex] & view.CullingMask) == 0)
                 {
+                    // Marks the batch as not kept for the key pass below.
+                    accumulatedBoundsMinimum[batchIndex] = new float3(float.MaxValue);
                     continue;
+                }
+
+                var group = BatchGroups[batchIndex];
+                if (group >= 0)
+                {
+                    GroupCounts[groupStart + group]++;
                 }
 
                 // Excluded batches still widen the row bounds and can be rowBoundsBatch, but they
@@ -153,6 +189,31 @@ namespace IndirectRendering.Burst
             }
 
             DrawCounts[view.Row] = drawCount;
+            var keyStart = view.Row * BatchCount;
+            var keyCount = 0;
+            // Descending groups give ascending keys: ~2 = -3 comes before ~0 = -1. A group is
+            // keyed once however many of its kept batches are excluded.
+            for (var group = GroupCount - 1; group >= 0; group--)
+            {
+                for (var batchIndex = 0; batchIndex < BatchCount; batchIndex++)
+                {
+                    if (BatchGroups[batchIndex] == group
+                        && (BatchFlags[batchIndex] & view.ExcludedFlags) != 0
+                        && accumulatedBoundsMinimum[batchIndex].x <= accumulatedBoundsMaximum[batchIndex].x)
+                    {
+                        Keys[keyStart + keyCount++] = ~group;
+                        break;
+                    }
+                }
+            }
+
+            // The drawn batches, already ascending, follow the group keys.
+            for (var drawIndex = 0; drawIndex < drawCount; drawIndex++)
+            {
+                Keys[keyStart + keyCount++] = Draws[drawStart + drawIndex].BatchIndex;
+            }
+
+            KeyCounts[view.Row] = keyCount;
             // If no batch qualifies, BatchIndex is -1 and Bounds is default.
             RowBounds[view.Row] = new BatchDraw
             {

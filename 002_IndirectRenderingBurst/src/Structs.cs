@@ -32,6 +32,10 @@ namespace IndirectRendering.Burst
         public float4 Sphere;
         public float3 LodOrigin;
         public float LodScale;
+        /// <summary>
+        /// World units added to both ends of the LOD window.
+        /// </summary>
+        public float LodPadding;
         public int PlaneStart;
         public int PlaneCount;
         public int Row;
@@ -39,8 +43,12 @@ namespace IndirectRendering.Burst
         /// RequiredFlags must all be set. A batch with any ExcludedFlags bit still counts toward
         /// row bounds.
         /// </summary>
-        public int RequiredFlags;
-        public int ExcludedFlags;
+        public BatchCullFlags RequiredFlags;
+        public BatchCullFlags ExcludedFlags;
+        /// <summary>
+        /// Layer mask tested against each batch's layer bit; -1 keeps every layer.
+        /// </summary>
+        public int CullingMask;
     }
 
     public struct BatchCullCell
