@@ -41,6 +41,12 @@ namespace UnityEngine
         /// <summary>Stand-in only: every Dispatch so far, in order.</summary>
         public List<ComputeDispatchRecord> Dispatches { get; } = new List<ComputeDispatchRecord>();
 
+        static readonly List<ComputeDispatchRecord> allDispatches = new List<ComputeDispatchRecord>();
+
+        /// <summary>Stand-in only: every Dispatch on any compute shader, in order, for a host that
+        /// cannot reach the shaders a library loaded for itself.</summary>
+        public static IReadOnlyList<ComputeDispatchRecord> AllDispatches => allDispatches;
+
         /// <summary>Stand-in only: kernels in #pragma kernel order, each with the
         /// [numthreads(x, y, z)] written just before its "void NAME(". Integer literals or
         /// #define'd integers.</summary>
@@ -95,7 +101,7 @@ namespace UnityEngine
             if (new[] { threadGroupsX, threadGroupsY, threadGroupsZ }.Any(groups => groups < 0 || groups > 65535))
                 throw new ArgumentException($"Thread group count ({threadGroupsX}, {threadGroupsY}, {threadGroupsZ}) of " +
                     $"{kernelNames[kernelIndex]} is outside 0..65535.");
-            Dispatches.Add(new ComputeDispatchRecord
+            var record = new ComputeDispatchRecord
             {
                 Frame = Time.frameCount,
                 Kernel = kernelIndex,
@@ -105,7 +111,9 @@ namespace UnityEngine
                 Z = threadGroupsZ,
                 Values = new Dictionary<int, object>(values),
                 Buffers = new Dictionary<int, GraphicsBuffer>(buffers[kernelIndex])
-            });
+            };
+            Dispatches.Add(record);
+            allDispatches.Add(record);
         }
     }
 }
