@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using IndirectRendering.Example;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 // The renderer, BatchDefinitions, Time and the stand-in's records are process-wide, so tests run
@@ -47,6 +48,12 @@ public abstract class RendererTest : IDisposable
 
     protected static List<GraphicsSubmission> Draws() =>
         Graphics.Submissions.Where(submission => submission.Kind == "RenderMeshIndirect").ToList();
+
+    /// <summary>
+    /// The camera's draws, without the shadow placeholder draws, which use the shadow params.
+    /// </summary>
+    protected static List<GraphicsSubmission> CameraDraws() =>
+        Draws().Where(draw => draw.RenderParams.shadowCastingMode == ShadowCastingMode.Off).ToList();
 
     public void Dispose() => Renderer.Dispose();
 }
