@@ -38,15 +38,6 @@ namespace UnityEngine
             return bundle;
         }
 
-        public Object[] LoadAllAssets() => assets.Where(asset => asset).ToArray();
         public T[] LoadAllAssets<T>() where T : Object => assets.OfType<T>().Where(asset => asset).ToArray();
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-                foreach (var asset in assets) Destroy(asset);
-            assets.Clear();
-            Destroy(this);
-        }
     }
 }

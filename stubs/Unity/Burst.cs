@@ -6,11 +6,7 @@ using System.IO;
 namespace Unity.Burst
 {
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Method | AttributeTargets.Assembly)]
-    public sealed class BurstCompileAttribute : Attribute
-    {
-        public bool CompileSynchronously { get; set; }
-        public bool DisableSafetyChecks { get; set; }
-    }
+    public sealed class BurstCompileAttribute : Attribute { }
 
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
     public sealed class BurstDiscardAttribute : Attribute { }
@@ -31,7 +27,6 @@ namespace AOT
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class MonoPInvokeCallbackAttribute : Attribute
     {
-        public MonoPInvokeCallbackAttribute(Type type) => Type = type;
-        public Type Type { get; }
+        public MonoPInvokeCallbackAttribute(Type type) { }
     }
 }

@@ -9,10 +9,10 @@ namespace UnityEngine
         int screenWidth = 1920, screenHeight = 1080;
 
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
+        public float nearClipPlane { get; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
-        public RenderTexture targetTexture { get; set; }
+        public RenderTexture targetTexture { get; }
 
         /// <summary>The target texture's size when one is set, else the screen size, which the
         /// stand-in lets the host set (default 1920x1080).</summary>

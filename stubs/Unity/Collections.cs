@@ -119,12 +119,8 @@ namespace Unity.Collections
             if (a != b) throw new ArgumentException("source and destination length must be the same");
         }
 
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst) { CheckLengths(src.Length, dst.Length); Copy(src, 0, dst, 0, src.Length); }
         public static void Copy(T[] src, NativeArray<T> dst) { CheckLengths(src.Length, dst.Length); Copy(src, 0, dst, 0, src.Length); }
-        public static void Copy(NativeArray<T> src, T[] dst) { CheckLengths(src.Length, dst.Length); Copy(src, 0, dst, 0, src.Length); }
         public static void Copy(NativeArray<T> src, NativeArray<T> dst, int length) => Copy(src, 0, dst, 0, length);
-        public static void Copy(T[] src, NativeArray<T> dst, int length) => Copy(src, 0, dst, 0, length);
-        public static void Copy(NativeArray<T> src, T[] dst, int length) => Copy(src, 0, dst, 0, length);
         public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
             => src.Range(srcIndex, length).CopyTo(dst.Range(dstIndex, length));
         public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
@@ -137,7 +133,6 @@ namespace Unity.Collections
     {
         internal TKey key;
         internal int next;
-        public TKey Key => key;
     }
 
     /// <summary>
@@ -177,26 +172,12 @@ namespace Unity.Collections
             }
         }
 
-        public int Capacity => Live.Capacity;
-
-        public int Count() => Live.Count;
-
         public void Add(TKey key, TValue value)
         {
             var s = Live;
             if (!s.Map.TryGetValue(key, out var list)) s.Map.Add(key, list = new List<TValue>());
             list.Add(value);
             if (++s.Count > s.Capacity) s.Capacity = s.Count;
-        }
-
-        /// <summary>Removes every value of key; returns how many were removed.</summary>
-        public int Remove(TKey key)
-        {
-            var s = Live;
-            if (!s.Map.TryGetValue(key, out var list)) return 0;
-            s.Map.Remove(key);
-            s.Count -= list.Count;
-            return list.Count;
         }
 
         /// <summary>Removes every (key, value) pair equal to the given one.</summary>

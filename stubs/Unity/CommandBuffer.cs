@@ -47,12 +47,6 @@ namespace UnityEngine.Rendering
             Add(nameof(SetComputeBufferParam), Require(computeShader, nameof(computeShader)), kernelIndex, nameID, buffer);
         public void SetComputeIntParam(ComputeShader computeShader, int nameID, int val) =>
             Add(nameof(SetComputeIntParam), Require(computeShader, nameof(computeShader)), nameID, val);
-        public void SetComputeFloatParam(ComputeShader computeShader, int nameID, float val) =>
-            Add(nameof(SetComputeFloatParam), Require(computeShader, nameof(computeShader)), nameID, val);
-        public void SetComputeVectorParam(ComputeShader computeShader, int nameID, Vector4 val) =>
-            Add(nameof(SetComputeVectorParam), Require(computeShader, nameof(computeShader)), nameID, val);
-        public void SetComputeMatrixParam(ComputeShader computeShader, int nameID, Matrix4x4 val) =>
-            Add(nameof(SetComputeMatrixParam), Require(computeShader, nameof(computeShader)), nameID, val);
         public void SetComputeTextureParam(ComputeShader computeShader, int kernelIndex, int nameID, RenderTargetIdentifier rt) =>
             Add(nameof(SetComputeTextureParam), Require(computeShader, nameof(computeShader)), kernelIndex, nameID, rt);
         public void DispatchCompute(ComputeShader computeShader, int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) =>

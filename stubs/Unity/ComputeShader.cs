@@ -11,12 +11,11 @@ namespace UnityEngine
     public sealed class ComputeDispatchRecord
     {
         public int Frame { get; internal set; }
-        public int Kernel { get; internal set; }
         public string KernelName { get; internal set; }
         public int X { get; internal set; }
         public int Y { get; internal set; }
         public int Z { get; internal set; }
-        /// <summary>Shader-wide values (int, float, Vector4, Matrix4x4, int[]) by property id.</summary>
+        /// <summary>Shader-wide values (int, float, Vector4, Matrix4x4) by property id.</summary>
         public IReadOnlyDictionary<int, object> Values { get; internal set; }
         /// <summary>Buffers bound to this kernel by property id.</summary>
         public IReadOnlyDictionary<int, GraphicsBuffer> Buffers { get; internal set; }
@@ -90,7 +89,6 @@ namespace UnityEngine
         public void SetFloat(int nameID, float val) => values[nameID] = val;
         public void SetVector(int nameID, Vector4 val) => values[nameID] = val;
         public void SetMatrix(int nameID, Matrix4x4 val) => values[nameID] = val;
-        public void SetInts(int nameID, params int[] values) => this.values[nameID] = values.ToArray();
         public void SetBuffer(int kernelIndex, int nameID, GraphicsBuffer buffer) => buffers[CheckKernel(kernelIndex)][nameID] = buffer;
 
         /// <summary>Runs nothing: appends a record with the kernel, group counts and a snapshot of
@@ -104,7 +102,6 @@ namespace UnityEngine
             var record = new ComputeDispatchRecord
             {
                 Frame = Time.frameCount,
-                Kernel = kernelIndex,
                 KernelName = kernelNames[kernelIndex],
                 X = threadGroupsX,
                 Y = threadGroupsY,

@@ -22,13 +22,6 @@ namespace UnityEngine
             public uint indexCountPerInstance, instanceCount, startIndex, baseVertexIndex, startInstance;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        public struct IndirectDrawArgs
-        {
-            public const int size = 16;
-            public uint vertexCountPerInstance, instanceCount, startVertex, startInstance;
-        }
-
         IntPtr memory;
 
         public GraphicsBuffer(Target target, int count, int stride)
@@ -50,7 +43,6 @@ namespace UnityEngine
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public string name { get; set; }
         public bool IsValid() => memory != IntPtr.Zero;
         public IntPtr GetNativeBufferPtr() => memory;
 

@@ -16,22 +16,13 @@ namespace Unity.Jobs
 
     public struct JobHandle
     {
-        public bool IsCompleted => true;
         public void Complete() { }
         public static void ScheduleBatchedJobs() { }
-        public static JobHandle CombineDependencies(JobHandle a, JobHandle b) => default;
     }
 
     public static class IJobExtensions
     {
         public static void Run<T>(this T jobData) where T : struct, IJob => jobData.Execute();
-
-        public static JobHandle Schedule<T>(this T jobData, JobHandle dependsOn = default) where T : struct, IJob
-        {
-            dependsOn.Complete();
-            jobData.Execute();
-            return default;
-        }
     }
 
     public static class IJobParallelForExtensions

@@ -15,12 +15,9 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float shadowNearPlane { get; set; } = 0.2f;
+        public float shadowNearPlane { get; } = 0.2f;
         public int cullingMask { get; set; } = -1;
         public int commandBufferCount => attached.Count;
-
-        public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer) =>
-            AddCommandBuffer(evt, buffer, ShadowMapPass.All);
 
         public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer, ShadowMapPass shadowPassMask)
         {

@@ -4,17 +4,6 @@ using UnityEngine;
 
 namespace Unity.Mathematics
 {
-    public struct bool2 : IEquatable<bool2>
-    {
-        public bool x, y;
-        public bool2(bool x, bool y) { this.x = x; this.y = y; }
-        public static bool2 operator &(bool2 a, bool2 b) => new bool2(a.x & b.x, a.y & b.y);
-        public bool Equals(bool2 o) => x == o.x && y == o.y;
-        public override bool Equals(object o) => o is bool2 b && Equals(b);
-        public override int GetHashCode() => (x ? 1 : 0) | (y ? 2 : 0);
-        public override string ToString() => $"bool2({x}, {y})";
-    }
-
     public struct bool3 : IEquatable<bool3>
     {
         public bool x, y, z;
@@ -26,27 +15,12 @@ namespace Unity.Mathematics
         public override string ToString() => $"bool3({x}, {y}, {z})";
     }
 
-    public struct bool4 : IEquatable<bool4>
-    {
-        public bool x, y, z, w;
-        public bool4(bool x, bool y, bool z, bool w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-        public static bool4 operator &(bool4 a, bool4 b) => new bool4(a.x & b.x, a.y & b.y, a.z & b.z, a.w & b.w);
-        public bool Equals(bool4 o) => x == o.x && y == o.y && z == o.z && w == o.w;
-        public override bool Equals(object o) => o is bool4 b && Equals(b);
-        public override int GetHashCode() => (x ? 1 : 0) | (y ? 2 : 0) | (z ? 4 : 0) | (w ? 8 : 0);
-        public override string ToString() => $"bool4({x}, {y}, {z}, {w})";
-    }
-
     public struct int2 : IEquatable<int2>
     {
         public int x, y;
         public int2(int x, int y) { this.x = x; this.y = y; }
-        public int2(int v) { x = v; y = v; }
-        public static implicit operator int2(int v) => new int2(v);
         /// <summary>Truncates toward zero, like a C# cast.</summary>
         public static explicit operator int2(float2 v) => new int2((int)v.x, (int)v.y);
-        public static bool2 operator ==(int2 a, int2 b) => new bool2(a.x == b.x, a.y == b.y);
-        public static bool2 operator !=(int2 a, int2 b) => new bool2(a.x != b.x, a.y != b.y);
         public bool Equals(int2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is int2 v && Equals(v);
         public override int GetHashCode() => unchecked(x * 73856093 ^ y * 19349663);
@@ -59,13 +33,7 @@ namespace Unity.Mathematics
         public float2(float x, float y) { this.x = x; this.y = y; }
         public float2(float v) { x = v; y = v; }
         public static implicit operator float2(float v) => new float2(v);
-        public static implicit operator float2(Vector2 v) => new float2(v.x, v.y);
-        public static implicit operator Vector2(float2 v) => new Vector2(v.x, v.y);
-        public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
-        public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
         public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
-        public static bool2 operator ==(float2 a, float2 b) => new bool2(a.x == b.x, a.y == b.y);
-        public static bool2 operator !=(float2 a, float2 b) => new bool2(a.x != b.x, a.y != b.y);
         public bool Equals(float2 o) => x.Equals(o.x) && y.Equals(o.y);
         public override bool Equals(object o) => o is float2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -77,30 +45,20 @@ namespace Unity.Mathematics
         public float x, y, z;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public float3(float v) { x = v; y = v; z = v; }
-        public float2 xy => new float2(x, y);
         public float2 xz => new float2(x, z);
-        public float3 xyz => this;
         public static implicit operator float3(float v) => new float3(v);
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator +(float3 a, float b) => new float3(a.x + b, a.y + b, a.z + b);
-        public static float3 operator +(float a, float3 b) => b + a;
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static float3 operator -(float3 a, float b) => new float3(a.x - b, a.y - b, a.z - b);
-        public static float3 operator -(float a, float3 b) => new float3(a - b.x, a - b.y, a - b.z);
-        public static float3 operator *(float3 a, float3 b) => new float3(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
-        public static float3 operator *(float a, float3 b) => b * a;
-        public static float3 operator /(float3 a, float3 b) => new float3(a.x / b.x, a.y / b.y, a.z / b.z);
-        public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
         public static float3 operator -(float3 a) => new float3(-a.x, -a.y, -a.z);
         public static bool3 operator <(float3 a, float3 b) => new bool3(a.x < b.x, a.y < b.y, a.z < b.z);
         public static bool3 operator >(float3 a, float3 b) => new bool3(a.x > b.x, a.y > b.y, a.z > b.z);
         public static bool3 operator <=(float3 a, float3 b) => new bool3(a.x <= b.x, a.y <= b.y, a.z <= b.z);
         public static bool3 operator >=(float3 a, float3 b) => new bool3(a.x >= b.x, a.y >= b.y, a.z >= b.z);
-        public static bool3 operator ==(float3 a, float3 b) => new bool3(a.x == b.x, a.y == b.y, a.z == b.z);
-        public static bool3 operator !=(float3 a, float3 b) => new bool3(a.x != b.x, a.y != b.y, a.z != b.z);
         public bool Equals(float3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
         public override bool Equals(object o) => o is float3 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -112,25 +70,11 @@ namespace Unity.Mathematics
         public float x, y, z, w;
         public float4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public float4(float3 xyz, float w) { x = xyz.x; y = xyz.y; z = xyz.z; this.w = w; }
-        public float4(float v) { x = v; y = v; z = v; w = v; }
         public float3 xyz => new float3(x, y, z);
-        public float2 xy => new float2(x, y);
-        public static implicit operator float4(float v) => new float4(v);
         public static implicit operator float4(Vector4 v) => new float4(v.x, v.y, v.z, v.w);
         public static implicit operator Vector4(float4 v) => new Vector4(v.x, v.y, v.z, v.w);
         public static float4 operator +(float4 a, float4 b) => new float4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static float4 operator -(float4 a, float4 b) => new float4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static float4 operator *(float4 a, float4 b) => new float4(a.x * b.x, a.y * b.y, a.z * b.z, a.w * b.w);
         public static float4 operator *(float4 a, float b) => new float4(a.x * b, a.y * b, a.z * b, a.w * b);
-        public static float4 operator *(float a, float4 b) => b * a;
-        public static float4 operator /(float4 a, float b) => new float4(a.x / b, a.y / b, a.z / b, a.w / b);
-        public static float4 operator -(float4 a) => new float4(-a.x, -a.y, -a.z, -a.w);
-        public static bool4 operator <(float4 a, float4 b) => new bool4(a.x < b.x, a.y < b.y, a.z < b.z, a.w < b.w);
-        public static bool4 operator >(float4 a, float4 b) => new bool4(a.x > b.x, a.y > b.y, a.z > b.z, a.w > b.w);
-        public static bool4 operator <=(float4 a, float4 b) => new bool4(a.x <= b.x, a.y <= b.y, a.z <= b.z, a.w <= b.w);
-        public static bool4 operator >=(float4 a, float4 b) => new bool4(a.x >= b.x, a.y >= b.y, a.z >= b.z, a.w >= b.w);
-        public static bool4 operator ==(float4 a, float4 b) => new bool4(a.x == b.x, a.y == b.y, a.z == b.z, a.w == b.w);
-        public static bool4 operator !=(float4 a, float4 b) => new bool4(a.x != b.x, a.y != b.y, a.z != b.z, a.w != b.w);
         public bool Equals(float4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is float4 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -153,8 +97,6 @@ namespace Unity.Mathematics
     {
         public float4 c0, c1, c2, c3;
         public float4x4(float4 c0, float4 c1, float4 c2, float4 c3) { this.c0 = c0; this.c1 = c1; this.c2 = c2; this.c3 = c3; }
-        public static readonly float4x4 identity = new float4x4(new float4(1, 0, 0, 0), new float4(0, 1, 0, 0), new float4(0, 0, 1, 0), new float4(0, 0, 0, 1));
-        public static implicit operator float4x4(Matrix4x4 m) => new float4x4(m.GetColumn(0), m.GetColumn(1), m.GetColumn(2), m.GetColumn(3));
         public static implicit operator Matrix4x4(float4x4 m) => new Matrix4x4(m.c0, m.c1, m.c2, m.c3);
         public bool Equals(float4x4 o) => c0.Equals(o.c0) && c1.Equals(o.c1) && c2.Equals(o.c2) && c3.Equals(o.c3);
         public override bool Equals(object o) => o is float4x4 m && Equals(m);
@@ -164,10 +106,7 @@ namespace Unity.Mathematics
 
     public static class math
     {
-        public static int abs(int x) => Math.Abs(x);
-        public static float abs(float x) => Math.Abs(x);
         public static float3 abs(float3 v) => new float3(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z));
-        public static float4 abs(float4 v) => new float4(Math.Abs(v.x), Math.Abs(v.y), Math.Abs(v.z), Math.Abs(v.w));
 
         static float fmin(float a, float b) => a < b ? a : b;
         static float fmax(float a, float b) => a > b ? a : b;
@@ -177,24 +116,18 @@ namespace Unity.Mathematics
         public static float max(float a, float b) => fmax(a, b);
         public static float3 min(float3 a, float3 b) => new float3(fmin(a.x, b.x), fmin(a.y, b.y), fmin(a.z, b.z));
         public static float3 max(float3 a, float3 b) => new float3(fmax(a.x, b.x), fmax(a.y, b.y), fmax(a.z, b.z));
-        public static float4 min(float4 a, float4 b) => new float4(fmin(a.x, b.x), fmin(a.y, b.y), fmin(a.z, b.z), fmin(a.w, b.w));
-        public static float4 max(float4 a, float4 b) => new float4(fmax(a.x, b.x), fmax(a.y, b.y), fmax(a.z, b.z), fmax(a.w, b.w));
 
         public static float dot(float3 a, float3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float dot(float4 a, float4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         public static float3 cross(float3 a, float3 b) => new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float lengthsq(float3 v) => dot(v, v);
         public static float length(float3 v) => (float)Math.Sqrt(dot(v, v));
         public static float floor(float x) => (float)Math.Floor(x);
         public static float2 floor(float2 v) => new float2(floor(v.x), floor(v.y));
 
-        public static bool all(bool2 v) => v.x && v.y;
         public static bool all(bool3 v) => v.x && v.y && v.z;
-        public static bool all(bool4 v) => v.x && v.y && v.z && v.w;
 
         public static float3 mul(float3x3 a, float3 b) => a.c0 * b.x + a.c1 * b.y + a.c2 * b.z;
         public static float4 mul(float4x4 a, float4 b) => a.c0 * b.x + a.c1 * b.y + a.c2 * b.z + a.c3 * b.w;
-        public static float4x4 mul(float4x4 a, float4x4 b) => new float4x4(mul(a, b.c0), mul(a, b.c1), mul(a, b.c2), mul(a, b.c3));
         /// <summary>Affine point transform: a * (b, 1), w dropped without a divide.</summary>
         public static float3 transform(float4x4 a, float3 b) => (a.c0 * b.x + a.c1 * b.y + a.c2 * b.z + a.c3).xyz;
 
@@ -208,10 +141,7 @@ namespace Unity.Mathematics
                 new float3(r0.z, r1.z, r2.z) * invDet);
         }
 
-        public static float4x4 inverse(float4x4 m) => ((Matrix4x4)m).inverse;
-
         public static uint asuint(float x) => unchecked((uint)BitConverter.SingleToInt32Bits(x));
-        public static float asfloat(uint x) => BitConverter.Int32BitsToSingle(unchecked((int)x));
 
         /// <summary>Converts the half in the low 16 bits of x to float.</summary>
         public static float f16tof32(uint x) => Mathf.HalfToFloat((ushort)(x & 0xFFFF));

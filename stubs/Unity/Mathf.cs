@@ -6,27 +6,14 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI * 2f / 360f;
-        public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Min(float a, float b) => a < b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-
-        /// <summary>Smallest of the values; 0 when none are given.</summary>
-        public static float Min(params float[] values)
-        {
-            if (values.Length == 0) return 0;
-            var m = values[0];
-            for (var i = 1; i < values.Length; i++) if (values[i] < m) m = values[i];
-            return m;
-        }
 
         /// <summary>Largest of the values; 0 when none are given.</summary>
         public static float Max(params float[] values)
@@ -39,12 +26,10 @@ namespace UnityEngine
 
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
 
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Tan(float f) => (float)Math.Tan(f);
         public static float Log(float f, float p) => (float)Math.Log(f, p);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 
         /// <summary>Smallest power of two &gt;= value: 0 → 0, 1 → 1, 5 → 8.</summary>

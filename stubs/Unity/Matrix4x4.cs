@@ -54,11 +54,8 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
         public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
         public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
         public Vector3 GetPosition() => new Vector3(m03, m13, m23);
-
-        public Matrix4x4 transpose => new Matrix4x4(GetRow(0), GetRow(1), GetRow(2), GetRow(3));
 
         /// <summary>Translation * rotation * scale.</summary>
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
@@ -85,8 +82,6 @@ namespace UnityEngine
             m.m32 = -1f;
             return m;
         }
-
-        public float determinant => (float)Invert(this, out _);
 
         /// <summary>General inverse; a singular matrix gives the zero matrix.</summary>
         public Matrix4x4 inverse => Invert(this, out var result) == 0 ? zero : result;
@@ -150,13 +145,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Full transform with perspective divide by w.</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            var v = this * new Vector4(p.x, p.y, p.z, 1);
-            return new Vector3(v.x, v.y, v.z) / v.w;
-        }
-
         /// <summary>Affine transform (bottom row ignored).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -184,10 +172,6 @@ namespace UnityEngine
             m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
             m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
-        /// <summary>Column-wise approximate comparison (Vector4 ==), like Unity.</summary>
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
-            => a.GetColumn(0) == b.GetColumn(0) && a.GetColumn(1) == b.GetColumn(1) && a.GetColumn(2) == b.GetColumn(2) && a.GetColumn(3) == b.GetColumn(3);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
         public bool Equals(Matrix4x4 o)
             => GetColumn(0).Equals(o.GetColumn(0)) && GetColumn(1).Equals(o.GetColumn(1)) && GetColumn(2).Equals(o.GetColumn(2)) && GetColumn(3).Equals(o.GetColumn(3));
         public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Unity.Collections;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -51,7 +50,6 @@ namespace UnityEngine
             foreach (var pair in kept) Write(pair.Key, pair.Value);
         }
 
-        public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])layout.Clone();
         public bool HasVertexAttribute(VertexAttribute attr) => Find(attr) >= 0;
         int Find(VertexAttribute attr) => Array.FindIndex(layout, a => a.attribute == attr);
         public int GetVertexAttributeStream(VertexAttribute attr) => Find(attr) is var i && i >= 0 ? layout[i].stream : -1;
@@ -60,7 +58,6 @@ namespace UnityEngine
             Find(attr) is var i && i >= 0 ? layout[i].format : VertexAttributeFormat.Float32;
         public int GetVertexAttributeOffset(VertexAttribute attr) => Find(attr) >= 0 ? offsets[(int)attr] : -1;
         public int GetVertexBufferStride(int stream) => stream >= 0 && stream < MaxStreams ? strides[stream] : 0;
-        public int vertexBufferCount => strides.Count(stride => stride > 0);
 
         internal static int FormatSize(VertexAttributeFormat format) => format switch
         {
@@ -79,26 +76,6 @@ namespace UnityEngine
                 throw new ArgumentOutOfRangeException(nameof(stream), $"Mesh '{name}' has no vertex stream {stream}");
             GraphicsBuffer.CopyElements(data, dataStart, count, streams[stream], meshBufferStart, true);
         }
-
-        public void SetVertexBufferData<T>(List<T> data, int dataStart, int meshBufferStart, int count, int stream = 0,
-            MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct =>
-            SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
-
-        public void SetVertexBufferData<T>(NativeArray<T> data, int dataStart, int meshBufferStart, int count, int stream = 0,
-            MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct =>
-            SetVertexBufferData(data.ToArray(), dataStart, meshBufferStart, count, stream, flags);
-
-        public void SetIndexBufferParams(int indexCount, IndexFormat format)
-        {
-            var resized = new byte[indexCount * (format == IndexFormat.UInt16 ? 2 : 4)];
-            if (format == indexFormat) Array.Copy(indexBytes, resized, Math.Min(indexBytes.Length, resized.Length));
-            indexFormat = format;
-            indexBytes = resized;
-        }
-
-        public void SetIndexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count,
-            MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct =>
-            GraphicsBuffer.CopyElements(data, dataStart, count, indexBytes, meshBufferStart, true);
 
         /// <summary>A new buffer holding the stream's bytes; works on non-readable meshes too.</summary>
         public GraphicsBuffer GetVertexBuffer(int index)
@@ -121,20 +98,6 @@ namespace UnityEngine
 
         // ---- Submeshes ----------------------------------------------------------------------
 
-        public int subMeshCount
-        {
-            get => subMeshes.Count;
-            set
-            {
-                if (value < 0) throw new ArgumentOutOfRangeException(nameof(value));
-                var kept = Enumerable.Range(0, Math.Min(value, subMeshes.Count)).Select(ReadRawIndices).ToList();
-                while (subMeshes.Count > value) subMeshes.RemoveAt(subMeshes.Count - 1);
-                while (subMeshes.Count < value) subMeshes.Add(new SubMeshDescriptor());
-                if (kept.Count < value) kept.AddRange(Enumerable.Repeat(Array.Empty<int>(), value - kept.Count));
-                PackIndices(kept);
-            }
-        }
-
         public SubMeshDescriptor GetSubMesh(int index) => subMeshes[CheckSubMesh(index)];
         public MeshTopology GetTopology(int submesh) => subMeshes[CheckSubMesh(submesh)].topology;
         public uint GetIndexCount(int submesh) => (uint)subMeshes[CheckSubMesh(submesh)].indexCount;
@@ -143,15 +106,6 @@ namespace UnityEngine
 
         int CheckSubMesh(int index) => index >= 0 && index < subMeshes.Count ? index :
             throw new IndexOutOfRangeException($"Specified submesh ({index}) is out of range on mesh '{name}'");
-
-        /// <summary>Points a submesh at a range of the existing index buffer.</summary>
-        public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            CheckSubMesh(index);
-            if (desc.indexStart < 0 || desc.indexCount < 0 || desc.indexStart + desc.indexCount > IndexTotal)
-                throw new ArgumentException($"SubMesh index range {desc.indexStart}+{desc.indexCount} is outside the index buffer ({IndexTotal})");
-            subMeshes[index] = desc;
-        }
 
         /// <summary>Replaces one submesh's indices (classic API): submesh ranges are repacked in
         /// order, 16-bit indices unless a value needs 32.</summary>
@@ -178,22 +132,12 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) =>
-            SetIndices(indices.ToArray(), topology, submesh, calculateBounds, baseVertex);
-
         public void GetIndices(List<int> indices, int submesh, bool applyBaseVertex = true)
         {
             indices.Clear();
             if (!CheckReadable("indices")) return;
             var baseVertex = applyBaseVertex ? subMeshes[CheckSubMesh(submesh)].baseVertex : 0;
             indices.AddRange(ReadRawIndices(submesh).Select(i => i + baseVertex));
-        }
-
-        public int[] GetIndices(int submesh, bool applyBaseVertex = true)
-        {
-            var list = new List<int>();
-            GetIndices(list, submesh, applyBaseVertex);
-            return list.ToArray();
         }
 
         int[] ReadRawIndices(int submesh)
@@ -223,8 +167,6 @@ namespace UnityEngine
                 var d = subMeshes[s];
                 d.indexStart = start;
                 d.indexCount = indices.Length;
-                d.firstVertex = indices.Length == 0 ? 0 : indices.Min() + d.baseVertex;
-                d.vertexCount = indices.Length == 0 ? 0 : indices.Max() - indices.Min() + 1;
                 subMeshes[s] = d;
                 start += indices.Length;
             }
@@ -232,47 +174,10 @@ namespace UnityEngine
 
         // ---- Attribute values (simple API) --------------------------------------------------
 
-        public Vector3[] vertices { get => Get(VertexAttribute.Position, v => (Vector3)v); set => SetVertices(value.ToList()); }
-        public Vector3[] normals { get => Get(VertexAttribute.Normal, v => (Vector3)v); set => SetNormals(value.ToList()); }
-        public Vector2[] uv { get => Get(VertexAttribute.TexCoord0, v => (Vector2)v); set => SetUVs(0, value.ToList()); }
-        public Color[] colors { get => Get(VertexAttribute.Color, v => (Color)v); set => SetColors(value.ToList()); }
-
         public void GetVertices(List<Vector3> vertices) => Fill(vertices, VertexAttribute.Position, v => (Vector3)v);
         public void GetNormals(List<Vector3> normals) => Fill(normals, VertexAttribute.Normal, v => (Vector3)v);
         public void GetUVs(int channel, List<Vector2> uvs) => Fill(uvs, VertexAttribute.TexCoord0 + channel, v => (Vector2)v);
         public void GetColors(List<Color> colors) => Fill(colors, VertexAttribute.Color, v => (Color)v);
-
-        /// <summary>Sets the vertex count and positions; other attributes keep their first values.</summary>
-        public void SetVertices(List<Vector3> inVertices)
-        {
-            var values = inVertices.Select(v => (Vector4)v).ToArray();
-            var old = layout.ToDictionary(a => a.attribute, a => Read(a.attribute));
-            var descriptors = layout.ToList();
-            if (Find(VertexAttribute.Position) < 0) descriptors.Add(new VertexAttributeDescriptor(VertexAttribute.Position));
-            layout = Array.Empty<VertexAttributeDescriptor>();
-            SetVertexBufferParams(values.Length, descriptors.ToArray());
-            foreach (var pair in old) Write(pair.Key, pair.Value);
-            Write(VertexAttribute.Position, values);
-        }
-
-        public void SetNormals(List<Vector3> inNormals) =>
-            SetAttribute(VertexAttribute.Normal, VertexAttributeFormat.Float32, 3, inNormals.Select(v => (Vector4)v));
-        public void SetUVs(int channel, List<Vector2> uvs) =>
-            SetAttribute(VertexAttribute.TexCoord0 + channel, VertexAttributeFormat.Float32, 2, uvs.Select(v => (Vector4)v));
-        public void SetColors(List<Color> inColors) =>
-            SetAttribute(VertexAttribute.Color, VertexAttributeFormat.Float32, 4, inColors.Select(c => (Vector4)c));
-
-        void SetAttribute(VertexAttribute attr, VertexAttributeFormat format, int dimension, IEnumerable<Vector4> source)
-        {
-            var values = source.ToArray();
-            if (values.Length != vertexCount)
-                throw new ArgumentException($"Mesh.{attr} is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
-            var i = Find(attr);
-            if (i < 0 || layout[i].dimension != dimension)
-                SetVertexBufferParams(vertexCount, layout.Where(a => a.attribute != attr)
-                    .Append(new VertexAttributeDescriptor(attr, format, dimension)).ToArray());
-            Write(attr, values);
-        }
 
         public void RecalculateBounds()
         {
@@ -294,13 +199,6 @@ namespace UnityEngine
             if (isReadable) return true;
             Debug.LogError($"Not allowed to access {what} on mesh '{name}' (isReadable is false; Read/Write must be enabled in import settings)");
             return false;
-        }
-
-        T[] Get<T>(VertexAttribute attr, Func<Vector4, T> convert)
-        {
-            var list = new List<T>();
-            Fill(list, attr, convert);
-            return list.ToArray();
         }
 
         void Fill<T>(List<T> list, VertexAttribute attr, Func<Vector4, T> convert)
@@ -412,20 +310,9 @@ namespace UnityEngine.Rendering
 
     public struct SubMeshDescriptor
     {
-        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
-        {
-            this = default;
-            this.indexStart = indexStart;
-            this.indexCount = indexCount;
-            this.topology = topology;
-        }
-
         public int indexStart { get; set; }
         public int indexCount { get; set; }
         public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
-        public int firstVertex { get; set; }
-        public int vertexCount { get; set; }
-        public Bounds bounds { get; set; }
     }
 }

@@ -36,9 +36,6 @@ namespace UnityEngine
             if (!changedByType.ContainsKey(typeof(T))) changedByType.Add(typeof(T), (new List<Transform>(), new HashSet<Transform>()));
         }
 
-        public void DisableTransformTracking<T>(TransformTrackingType trackingType) where T : Object =>
-            changedByType.Remove(typeof(T));
-
         /// <summary>Every live component of type T whose transform was set since this
         /// dispatcher's previous call, with its instance id and current localToWorld.</summary>
         public TransformDispatchData GetTransformChangesAndClear<T>(TransformTrackingType trackingType, Allocator allocator)

@@ -61,8 +61,6 @@ namespace UnityEngine
             }
             obj.destroyed = true;
         }
-
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
     }
 
     public sealed class GameObject : Object
@@ -70,7 +68,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -78,7 +75,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -92,29 +88,13 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>()
-        {
-            foreach (var component in components)
-                if (component is T match) return match;
-            return default;
-        }
-
         public T[] GetComponents<T>() => components.FindAll(c => c is T).ConvertAll(c => (T)(object)c).ToArray();
-
-        public void SetActive(bool value)
-        {
-            if (active == value) return;
-            active = value;
-            foreach (var component in components.ToArray())
-                if (component is MonoBehaviour behaviour) behaviour.OnActiveChanged(value);
-        }
     }
 
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
     public class Behaviour : Component
@@ -169,7 +149,6 @@ namespace UnityEngine
         }
 
         internal void OnAdded() { if (gameObject.activeInHierarchy) Activate(); }
-        internal void OnActiveChanged(bool active) { if (active) Activate(); else Deactivate(); }
         internal void OnEnabledChanged(bool value)
         {
             if (!awoken || !gameObject.activeInHierarchy) return;
@@ -203,15 +182,12 @@ namespace UnityEngine
 
         public Vector3 position { get => localPositionValue; set { localPositionValue = value; Changed(); } }
         public Quaternion rotation { get => rotationValue; set { rotationValue = value; Changed(); } }
-        public Vector3 localPosition { get => position; set => position = value; }
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
         public Vector3 localScale { get => scaleValue; set { scaleValue = value; Changed(); } }
         public Vector3 lossyScale => scaleValue;
         public Vector3 forward => rotationValue * Vector3.forward;
         public Vector3 right => rotationValue * Vector3.right;
         public Vector3 up => rotationValue * Vector3.up;
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(localPositionValue, rotationValue, scaleValue);
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
 
         public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation)
@@ -240,8 +216,8 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int shadowCascades { get; set; } = 4;
-        public static float lodBias { get; set; } = 1f;
-        public static float shadowDistance { get; set; } = 150f;
+        public static float lodBias { get; } = 1f;
+        public static float shadowDistance { get; } = 150f;
     }
 
     public enum RuntimePlatform

@@ -64,8 +64,6 @@ namespace UnityEngine
             return FromBasis(xAxis, yAxis, zAxis);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         /// <summary>Quaternion of the rotation matrix with columns x, y, z.</summary>
         internal static Quaternion FromBasis(Vector3 x, Vector3 y, Vector3 z)
         {
@@ -95,13 +93,6 @@ namespace UnityEngine
             return q.normalized;
         }
 
-        /// <summary>Applies rhs first, then lhs.</summary>
-        public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
-            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
             // v + 2w(u x v) + 2 u x (u x v), with u the vector part.
@@ -110,9 +101,6 @@ namespace UnityEngine
             return v + t * q.w + Vector3.Cross(u, t);
         }
 
-        /// <summary>Approximate, like Unity: true when the dot product is above 1 - 1e-6.</summary>
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
         public bool Equals(Quaternion o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
         public override bool Equals(object o) => o is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);

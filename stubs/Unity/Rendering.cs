@@ -27,7 +27,6 @@ namespace UnityEngine
             lock (Loaded) Loaded.Add(this);
         }
 
-        public int passCount => passNames.Length;
         public int renderQueue { get; }
 
         /// <summary>Stable per name for the process; ids start at 1.</summary>
@@ -40,12 +39,6 @@ namespace UnityEngine
                 NamesById.Add(name);
                 return id;
             }
-        }
-
-        /// <summary>Stand-in only: the name PropertyToID gave this id, or null.</summary>
-        public static string IdToName(int id)
-        {
-            lock (IdsByName) return id > 0 && id < NamesById.Count ? NamesById[id] : null;
         }
 
         /// <summary>Loaded shaders by name, plus the built-in "Standard"; null when unknown.</summary>
@@ -85,33 +78,13 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> values = new Dictionary<int, object>();
 
-        /// <summary>Stand-in only: every value set, by property id.</summary>
-        public IReadOnlyDictionary<int, object> Values => values;
-        public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
-        public bool HasProperty(int nameID) => values.ContainsKey(nameID);
         internal void CopyFrom(PropertySheet other) { foreach (var pair in other.values) values[pair.Key] = pair.Value; }
 
-        public void SetFloat(int nameID, float value) => values[nameID] = value;
-        public void SetInt(int nameID, int value) => values[nameID] = (float)value;
         public void SetInteger(int nameID, int value) => values[nameID] = value;
         public void SetVector(int nameID, Vector4 value) => values[nameID] = value;
-        public void SetColor(int nameID, Color value) => values[nameID] = value;
-        public void SetMatrix(int nameID, Matrix4x4 value) => values[nameID] = value;
         public void SetBuffer(int nameID, GraphicsBuffer value) => values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInteger(string name, int value) => SetInteger(Shader.PropertyToID(name), value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public void SetBuffer(string name, GraphicsBuffer value) => SetBuffer(Shader.PropertyToID(name), value);
 
         T Get<T>(int nameID) => values.TryGetValue(nameID, out var value) && value is T typed ? typed : default;
-        public float GetFloat(int nameID) => Get<float>(nameID);
-        public int GetInt(int nameID) => (int)Get<float>(nameID);
-        public int GetInteger(int nameID) => Get<int>(nameID);
-        public Vector4 GetVector(int nameID) => Get<Vector4>(nameID);
-        public Color GetColor(int nameID) => Get<Color>(nameID);
-        public Matrix4x4 GetMatrix(int nameID) => Get<Matrix4x4>(nameID);
         public GraphicsBuffer GetBuffer(int nameID) => Get<GraphicsBuffer>(nameID);
     }
 
@@ -138,22 +111,10 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Material(Material source)
-        {
-            if (source is null) throw new ArgumentNullException(nameof(source));
-            shader = source.shader;
-            name = source.name;
-            customRenderQueue = source.customRenderQueue;
-            enableInstancing = source.enableInstancing;
-            keywords.AddRange(source.keywords);
-            Properties.CopyFrom(source.Properties);
-        }
-
         public Shader shader { get; set; }
         public bool enableInstancing { get; set; }
         /// <summary>Stand-in only: the values set on this material.</summary>
         public PropertySheet Properties { get; } = new PropertySheet();
-        public int passCount => shader.passCount;
         public int FindPass(string passName) => shader.FindPass(passName);
 
         /// <summary>The shader's queue until set; -1 returns to it.</summary>
@@ -166,38 +127,19 @@ namespace UnityEngine
         public string[] shaderKeywords
         {
             get => keywords.ToArray();
-            set { keywords.Clear(); foreach (var keyword in value ?? Array.Empty<string>()) EnableKeyword(keyword); }
         }
 
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         /// <summary>Stand-in shaders declare no property list, so every value set on the source is
         /// taken.</summary>
         public void CopyMatchingPropertiesFromMaterial(Material mat) => Properties.CopyFrom(mat.Properties);
-
-        public void SetFloat(int nameID, float value) => Properties.SetFloat(nameID, value);
-        public void SetInteger(int nameID, int value) => Properties.SetInteger(nameID, value);
-        public void SetVector(int nameID, Vector4 value) => Properties.SetVector(nameID, value);
-        public void SetColor(int nameID, Color value) => Properties.SetColor(nameID, value);
-        public void SetBuffer(int nameID, GraphicsBuffer value) => Properties.SetBuffer(nameID, value);
-        public void SetFloat(string name, float value) => Properties.SetFloat(name, value);
-        public void SetColor(string name, Color value) => Properties.SetColor(name, value);
     }
 
     public sealed class RenderTexture : Object
     {
-        public RenderTexture(int width, int height, int depth)
-        {
-            this.width = width;
-            this.height = height;
-            this.depth = depth;
-        }
-
         public int width { get; }
         public int height { get; }
-        public int depth { get; }
     }
 
     public struct RenderParams
@@ -217,7 +159,6 @@ namespace UnityEngine
         public Bounds worldBounds;
         public int layer;
         public uint renderingLayerMask;
-        public int rendererPriority;
         public ShadowCastingMode shadowCastingMode;
         public bool receiveShadows;
     }
@@ -265,9 +206,6 @@ namespace UnityEngine.Rendering
             CubemapFace cubeFace = CubemapFace.Unknown, int depthSlice = 0)
             : this(BuiltinRenderTextureType.RenderTexture, mipLevel, cubeFace, depthSlice) => this.texture = texture;
 
-        public RenderTargetIdentifier(int nameID)
-            : this(BuiltinRenderTextureType.PropertyName) => this.nameID = nameID;
-
         public BuiltinRenderTextureType type { get; }
         public RenderTexture texture { get; }
         public int nameID { get; }
@@ -277,15 +215,12 @@ namespace UnityEngine.Rendering
 
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
         public static implicit operator RenderTargetIdentifier(RenderTexture texture) => new RenderTargetIdentifier(texture);
-        public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
 
         public bool Equals(RenderTargetIdentifier other) =>
             type == other.type && ReferenceEquals(texture, other.texture) && nameID == other.nameID &&
             mipLevel == other.mipLevel && cubeFace == other.cubeFace && depthSlice == other.depthSlice;
         public override bool Equals(object obj) => obj is RenderTargetIdentifier other && Equals(other);
         public override int GetHashCode() => HashCode.Combine(type, texture, nameID, mipLevel, cubeFace, depthSlice);
-        public static bool operator ==(RenderTargetIdentifier a, RenderTargetIdentifier b) => a.Equals(b);
-        public static bool operator !=(RenderTargetIdentifier a, RenderTargetIdentifier b) => !a.Equals(b);
         public override string ToString() =>
             $"{(texture is null ? type.ToString() : texture.name)} mip {mipLevel} face {cubeFace} slice {depthSlice}";
     }
