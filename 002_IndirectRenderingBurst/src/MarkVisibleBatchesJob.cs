@@ -142,6 +142,13 @@ namespace IndirectRendering.Burst
                 GroupCounts[groupStart + group] = 0;
             }
 
+            // Groups with a kept, excluded batch; each gets one key below.
+            var excludedGroups = new NativeArray<bool>(
+                GroupCount,
+                Unity.Collections.Allocator.Temp,
+                NativeArrayOptions.ClearMemory
+            );
+
             for (var batchIndex = 0; batchIndex < BatchCount; batchIndex++)
             {
                 var minimum = accumulatedBoundsMinimum[batchIndex];
@@ -153,8 +160,6 @@ namespace IndirectRendering.Burst
                     || (flags & view.RequiredFlags) != view.RequiredFlags
                     || (BatchLayerBits[batchIndex] & view.CullingMask) == 0)
                 {
-                    // Marks the batch as not kept for the key pass below.
-                    accumulatedBoundsMinimum[batchIndex] = new float3(float.MaxValue);
                     continue;
                 }
 
@@ -175,6 +180,11 @@ namespace IndirectRendering.Burst
                 rowBoundsMaximum = math.max(rowBoundsMaximum, maximum);
                 if ((flags & view.ExcludedFlags) != 0)
                 {
+                    if (group >= 0)
+                    {
+                        excludedGroups[group] = true;
+                    }
+
                     continue;
                 }
 
@@ -191,19 +201,12 @@ namespace IndirectRendering.Burst
             DrawCounts[view.Row] = drawCount;
             var keyStart = view.Row * BatchCount;
             var keyCount = 0;
-            // Descending groups give ascending keys: ~2 = -3 comes before ~0 = -1. A group is
-            // keyed once however many of its kept batches are excluded.
+            // Descending groups give ascending keys: ~2 = -3 comes before ~0 = -1.
             for (var group = GroupCount - 1; group >= 0; group--)
             {
-                for (var batchIndex = 0; batchIndex < BatchCount; batchIndex++)
+                if (excludedGroups[group])
                 {
-                    if (BatchGroups[batchIndex] == group
-                        && (BatchFlags[batchIndex] & view.ExcludedFlags) != 0
-                        && accumulatedBoundsMinimum[batchIndex].x <= accumulatedBoundsMaximum[batchIndex].x)
-                    {
-                        Keys[keyStart + keyCount++] = ~group;
-                        break;
-                    }
+                    Keys[keyStart + keyCount++] = ~group;
                 }
             }
 
