@@ -206,8 +206,9 @@ namespace IndirectRendering
 
         /// <summary>
         /// A full re-record happens when the version or culling mask changes, or for point lights
-        /// when range or near changes, since their matrices bake these. Fresh cull keys are merged
-        /// when the light moved over 1 unit, the LOD origin over 4, or range or LOD scale changed.
+        /// when position, range or near changes, since their matrices bake these. Otherwise fresh
+        /// cull keys are merged when the light moved over 1 unit, the LOD origin over 4, or range
+        /// or LOD scale changed.
         /// </summary>
         private void RecordLocalShadowDraws(LocalShadowBuffer buffer)
         {
@@ -225,8 +226,8 @@ namespace IndirectRendering
 
             if (buffer.RecordedVersion != localShadowRecordingVersion ||
                 buffer.RecordedCullingMask != cullingMask ||
-                (buffer.IsPoint && (buffer.RecordedRange != range ||
-                 buffer.RecordedNear != near)))
+                (buffer.IsPoint && (buffer.RecordedPosition != position ||
+                 buffer.RecordedRange != range || buffer.RecordedNear != near)))
             {
                 RecordLocalShadowFaces(buffer, cullingMask, position, range, near);
                 return;

@@ -178,6 +178,26 @@ public class ShadowTests : RendererTest
     }
 
     [Fact]
+    public void A_moved_point_light_centres_every_face_on_its_new_position()
+    {
+        Cube(Center);
+        var point = Scene.Light(LightType.Point, new Vector3(2, 0, 10), Vector3.forward);
+        Lights.Add(point);
+        Frame();
+        Frame();
+
+        point.transform.position = new Vector3(5, 0, 10);
+        Frame();
+        var buffers = point.GetCommandBuffers(LightEvent.AfterShadowMap);
+        for (var face = 0; face < 6; face++)
+        {
+            var view = buffers[1 + face].Commands.Single(c => c.Method == "SetViewProjectionMatrices")
+                .Arg<Matrix4x4>(0);
+            Assert.True(view.MultiplyPoint3x4(point.transform.position).sqrMagnitude < 1e-6f);
+        }
+    }
+
+    [Fact]
     public void A_caster_added_near_a_light_joins_its_recorded_draws()
     {
         var near = Cube(Center);
