@@ -98,9 +98,10 @@ void Frame(string title, Action before)
             : $"argument entry {entry} (row {entry / batchCount}, batch {entry % batchCount})";
         Console.WriteLine($"  draw {submission.Mesh.name} {where}, bounds center {V(bounds.center)} size {V(bounds.size)}");
     }
-    var cameraBatches = Graphics.Submissions.Where(s => s.Kind == "RenderMeshIndirect" && s.ArgsBuffer.count > 1 &&
-        s.StartCommand < batchCount).Select(s => s.StartCommand).ToList();
-    var cameraDraw = Graphics.Submissions.FirstOrDefault(s => s.Kind == "RenderMeshIndirect" && s.StartCommand < batchCount && s.ArgsBuffer.count > 1);
+    var cameraDraws = Graphics.Submissions.Where(s => s.Kind == "RenderMeshIndirect" && s.ArgsBuffer.count > 1 &&
+        s.StartCommand < batchCount).ToList();
+    var cameraBatches = cameraDraws.Select(s => s.StartCommand).ToList();
+    var cameraDraw = cameraDraws.FirstOrDefault();
     if (overrideSlot > 0 && cameraDraw?.MatProps.GetBuffer(Shader.PropertyToID("_PRITAZOInstanceOverrides")) is { } table)
     {
         var slots = new Vector4[table.count];
