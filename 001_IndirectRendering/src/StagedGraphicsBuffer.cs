@@ -56,9 +56,9 @@ namespace IndirectRendering
         // and therefore has no valid contents to preserve.
         internal bool Upload(int count)
         {
-            // On reallocation the first count slots are sent in one call and all dirty bits are
-            // dropped. Capacity is a power of two with a minimum of 1, for example 300 becomes
-            // 512.
+            // On reallocation the first count slots are sent in one call and their dirty bits are
+            // dropped; set slots past count stay dirty. Capacity is a power of two with a minimum
+            // of 1, for example 300 becomes 512.
             if (Buffer == null || bufferCapacity < count)
             {
                 Buffer?.Release();
@@ -68,7 +68,7 @@ namespace IndirectRendering
                     GraphicsBuffer.Target.Structured, bufferCapacity,
                     Marshal.SizeOf<T>());
                 Buffer.SetData(values, 0, 0, count);
-                ClearDirtyBits();
+                ClearDirtyBits(count);
                 return true;
             }
 
@@ -78,9 +78,9 @@ namespace IndirectRendering
             int rangeEnd = -1;
             for (var word = dirtyMinWord; word <= dirtyMaxWord; word++)
             {
-                var bits = dirtyBits[word];
+                // Slots past the GPU buffer's end stay dirty for the Upload that grows it.
+                var bits = dirtyBits[word] & SlotsBelow(word, bufferCapacity);
                 if (bits == 0) continue;
-                dirtyBits[word] = 0;
                 // Trailing zeros give the first dirty slot in the word and leading zeros give the
                 // last. For example, bits 0b1010 in word 1 give slots 65 through 67.
                 var first = (word << 6) + math.tzcnt(bits);
@@ -94,12 +94,11 @@ namespace IndirectRendering
                 }
                 rangeEnd = (word << 6) + 63 - math.lzcnt(bits);
             }
-            // At least one bit is set whenever dirtyMaxWord is non-negative, so a run always
-            // exists to flush here.
+            // A run exists unless every dirty slot lies past the GPU buffer's end.
+            if (rangeStart < 0) return false;
             ranges.Add(rangeStart);
             ranges.Add(rangeEnd - rangeStart + 1);
-            dirtyMinWord = int.MaxValue;
-            dirtyMaxWord = -1;
+            ClearDirtyBits(bufferCapacity);
             for (var range = 0; range < ranges.Count; range += 2)
                 Buffer.SetData(values, ranges[range], ranges[range], ranges[range + 1]);
             ranges.Clear();
@@ -117,7 +116,7 @@ namespace IndirectRendering
         internal void Clear()
         {
             Array.Clear(values, 0, values.Length);
-            ClearDirtyBits();
+            ClearDirtyBits(int.MaxValue);
             Buffer?.Release();
             Buffer = null;
             bufferCapacity = 0;
@@ -130,14 +129,27 @@ namespace IndirectRendering
             dirtyBits = Array.Empty<ulong>();
         }
 
-        void ClearDirtyBits()
+        void ClearDirtyBits(int limit)
         {
-            // Only the span of words that may hold set bits is cleared.
-            if (dirtyMaxWord >= 0)
-                Array.Clear(dirtyBits, dirtyMinWord, dirtyMaxWord - dirtyMinWord + 1);
-            dirtyMinWord = int.MaxValue;
-            dirtyMaxWord = -1;
+            // Only the span of words that may hold set bits is cleared, and in it only the slots
+            // below limit. The last word keeps a set bit exactly when some slot stays dirty.
+            for (var word = dirtyMinWord; word <= dirtyMaxWord; word++)
+                dirtyBits[word] &= ~SlotsBelow(word, limit);
+            if (dirtyMaxWord >= 0 && dirtyBits[dirtyMaxWord] != 0)
+                dirtyMinWord = math.max(dirtyMinWord, limit >> 6);
+            else
+            {
+                dirtyMinWord = int.MaxValue;
+                dirtyMaxWord = -1;
+            }
         }
+
+        /// <summary>
+        /// The bits of a dirty word whose slots lie below limit. For example, limit 70 gives bits
+        /// 0 through 5 of word 1.
+        /// </summary>
+        static ulong SlotsBelow(int word, int limit) =>
+            limit >= (word + 1) << 6 ? ulong.MaxValue : limit <= word << 6 ? 0UL : (1UL << (limit & 63)) - 1;
 
         void EnsureCapacity(int capacity)
         {

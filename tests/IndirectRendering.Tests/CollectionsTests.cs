@@ -171,11 +171,17 @@ public class CollectionsTests
         // Allocation sends the first count slots only.
         Assert.True(staged.Upload(3));
         Assert.Equal(new[] { 1, 2, 3, 0 }, Read(staged.Buffer));
+        // Slot 3 stays dirty for an Upload that takes it in, and a slot past the GPU buffer
+        // waits for the Upload that grows it.
+        Assert.False(staged.Upload(4));
+        Assert.Equal(4, Read(staged.Buffer)[3]);
+        staged.Set(5, 6);
+        Assert.False(staged.Upload(4));
 
         Assert.True(staged.Upload(6000));
         var buffer = staged.Buffer;
         Assert.Equal(8192, buffer.count);
-        Assert.Equal(4, Read(buffer)[3]);
+        Assert.Equal((4, 6), (Read(buffer)[3], Read(buffer)[5]));
 
         // Mark the GPU copy to see which slots an update re-sends.
         buffer.SetData(Array.ConvertAll(new int[buffer.count], _ => -1));
