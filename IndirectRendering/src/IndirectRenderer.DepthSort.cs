@@ -75,7 +75,7 @@ namespace IndirectRendering
         /// inside the bounds gets minDistance.
         /// </summary>
         private static Bounds GetNearestPointSortBounds(
-            Bounds bounds, Vector3 cameraPosition, Vector3 cameraForward, Single minDistance)
+            Bounds bounds, Vector3 cameraPosition, Vector3 cameraForward, float minDistance)
         {
             var distance = Mathf.Max(
                 Mathf.Sqrt(bounds.SqrDistance(cameraPosition)), minDistance);
@@ -98,7 +98,7 @@ namespace IndirectRendering
             if (indirectArgumentsBuffer == null || batchCount == 0 || validRows == 0)
                 return;
 
-            var counts = new UInt32[validRows * batchCount * IndirectArgumentWordCount];
+            var counts = new uint[validRows * batchCount * IndirectArgumentWordCount];
             indirectArgumentsBuffer.GetData(counts);
             var overflowCount = 0;
             var report = new System.Text.StringBuilder();

@@ -13,8 +13,8 @@ namespace IndirectRendering
         /// slot index is the instance's index in the GPU buffer.
         /// </summary>
         public GenerationalHandle Register(
-            Int32 batchId, Int32 componentId, Matrix4x4 objectToWorld, Vector4 lodRange,
-            Int32 overrideIndex)
+            int batchId, int componentId, Matrix4x4 objectToWorld, Vector4 lodRange,
+            int overrideIndex)
         {
             if (!AcceptsRegistrations)
                 return GenerationalHandle.Invalid;
@@ -44,7 +44,7 @@ namespace IndirectRendering
         /// Does nothing when registrations are closed, the handle is stale, or the index is
         /// unchanged. Otherwise only the override word in the GPU data is rewritten.
         /// </summary>
-        public void SetInstanceOverride(GenerationalHandle instanceHandle, Int32 overrideIndex)
+        public void SetInstanceOverride(GenerationalHandle instanceHandle, int overrideIndex)
         {
             if (!AcceptsRegistrations || !instanceSlots.Contains(instanceHandle))
                 return;

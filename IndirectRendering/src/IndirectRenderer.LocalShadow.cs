@@ -90,7 +90,7 @@ namespace IndirectRendering
         /// casters only. Masks are appended in the same order as views.
         /// </summary>
         private void AddShadowedLightView(
-            Int32 row, IndirectView view, Int32 cullingMask)
+            int row, IndirectView view, int cullingMask)
         {
             shadowedLightViewMasks.Add(cullingMask);
             view.LodOrigin = (Vector3)cameraLodParameters;
@@ -135,7 +135,7 @@ namespace IndirectRendering
         /// A swap-remove keeps release O(1) but reorders localShadowBuffers. The buffer keeps its
         /// command buffers on the free stack for reuse.
         /// </summary>
-        private void ReleaseLocalShadowBuffer(Int32 index)
+        private void ReleaseLocalShadowBuffer(int index)
         {
             var buffer = localShadowBuffers[index];
             DetachLocalShadowBuffer(buffer);
@@ -157,7 +157,7 @@ namespace IndirectRendering
         }
 
         private void RecordLocalShadowCommandBuffers(
-            Boolean hasShadowWork)
+            bool hasShadowWork)
         {
             // Caster changes are merged into the recorded lists before deciding which faces to
             // redo.
@@ -264,8 +264,8 @@ namespace IndirectRendering
         /// rebuilt and holds the multi-draw barriers.
         /// </summary>
         private void RecordLocalShadowFaces(
-            LocalShadowBuffer buffer, Int32 cullingMask, Vector3 position, Single range,
-            Single near)
+            LocalShadowBuffer buffer, int cullingMask, Vector3 position, float range,
+            float near)
         {
             buffer.RecordedVersion = localShadowRecordingVersion;
             buffer.RecordedCullingMask = cullingMask;
@@ -296,8 +296,8 @@ namespace IndirectRendering
         /// union is kept while it holds at most twice max(current, 16) keys (20 keys → 40); beyond
         /// that only the current keys are kept.
         /// </summary>
-        private Boolean TryUniteLocalShadowFace(
-            LocalShadowView view, Int32 viewIndex)
+        private bool TryUniteLocalShadowFace(
+            LocalShadowView view, int viewIndex)
         {
             var currentKeys = localShadowCulledDrawsScratch;
             CollectDrawKeys(viewIndex, currentKeys);
@@ -352,7 +352,7 @@ namespace IndirectRendering
         /// the draw rotation and mirrored scale and a 90 degree projection. Spot lights keep the
         /// pass's matrices and record their own barriers.
         /// </summary>
-        private void RecordLocalShadowFace(LocalShadowBuffer buffer, Int32 face)
+        private void RecordLocalShadowFace(LocalShadowBuffer buffer, int face)
         {
             var view = buffer.Views[face];
             view.NeedsRecord = false;
@@ -491,7 +491,7 @@ namespace IndirectRendering
         /// Negative keys are multi-draw groups, drawn by RecordMultiDraws instead.
         /// </summary>
         private void RecordLocalShadowViewDraws(
-            CommandBuffer commandBuffer, Int32 viewIndex, List<Int32> draws,
+            CommandBuffer commandBuffer, int viewIndex, List<int> draws,
             Vector4 lightOrigin)
         {
             foreach (var batchIndex in draws)
@@ -518,7 +518,7 @@ namespace IndirectRendering
         /// The near plane is the light's shadow near plane, but at least min(0.1, 1% of range):
         /// range 5 → 0.05.
         /// </summary>
-        private static Single GetLocalShadowNearPlane(Light light)
+        private static float GetLocalShadowNearPlane(Light light)
         {
             return Mathf.Max(light.shadowNearPlane, Mathf.Min(0.1f, light.range * 0.01f));
         }
@@ -526,7 +526,7 @@ namespace IndirectRendering
         /// <summary>
         /// Culling near plane, never below 0.01.
         /// </summary>
-        private static Single GetLocalShadowCullNearPlane(Light light)
+        private static float GetLocalShadowCullNearPlane(Light light)
         {
             return Mathf.Max(0.01f, light.shadowNearPlane);
         }
@@ -622,32 +622,32 @@ namespace IndirectRendering
         private sealed class LocalShadowBuffer
         {
             internal Light Light;
-            internal Int32 LightId;
-            internal Boolean IsPoint;
-            internal Boolean Attached;
-            internal Int32 FirstRow;
-            internal Int32 CollectedMark;
-            internal Int32 ViewCount => IsPoint ? PointShadowFaceCount : 1;
-            internal Int32 RecordedCullingMask;
+            internal int LightId;
+            internal bool IsPoint;
+            internal bool Attached;
+            internal int FirstRow;
+            internal int CollectedMark;
+            internal int ViewCount => IsPoint ? PointShadowFaceCount : 1;
+            internal int RecordedCullingMask;
             internal Vector3 RecordedPosition;
-            internal Single RecordedRange;
-            internal Single RecordedNear;
+            internal float RecordedRange;
+            internal float RecordedNear;
             internal Vector3 LastCullPosition;
             internal Vector3 LastCullLodOrigin;
-            internal Single LastCullLodScale;
-            internal CommandBuffer GetFaceBuffer(Int32 face) =>
+            internal float LastCullLodScale;
+            internal CommandBuffer GetFaceBuffer(int face) =>
                 IsPoint ? FaceBuffers[face] : Buffer;
             internal readonly CommandBuffer Buffer = new CommandBuffer
                 { name = "PRITAZO Indirect Local Shadow Draws" };
             internal readonly CommandBuffer[] FaceBuffers = new CommandBuffer[6];
-            internal Int32 RecordedVersion = -1;
+            internal int RecordedVersion = -1;
             internal readonly List<LocalShadowView> Views = new List<LocalShadowView>();
         }
 
         private sealed class LocalShadowView
         {
-            internal Boolean NeedsRecord;
-            internal List<Int32> RecordedDraws = new List<Int32>();
+            internal bool NeedsRecord;
+            internal List<int> RecordedDraws = new List<int>();
             internal readonly MultiDrawPass MultiDraw = new MultiDrawPass();
             internal readonly Plane[] LastCullPlanes = new Plane[6];
         }

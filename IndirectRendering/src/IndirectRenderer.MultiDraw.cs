@@ -22,10 +22,10 @@ namespace IndirectRendering
         {
             internal readonly MultiDraw.ParamsBlock Params = new MultiDraw.ParamsBlock();
             internal readonly MaterialPropertyBlock Properties = new MaterialPropertyBlock();
-            internal Int32[] PreviousCountByGroup = Array.Empty<Int32>();
+            internal int[] PreviousCountByGroup = Array.Empty<int>();
         }
 
-        private static MultiDrawPass[] CreateMultiDrawPasses(Int32 count)
+        private static MultiDrawPass[] CreateMultiDrawPasses(int count)
         {
             var passes = new MultiDrawPass[count];
             for (var index = 0; index < count; index++)
@@ -36,7 +36,7 @@ namespace IndirectRendering
         /// <summary>
         /// Recorded shadow buffers differ between the two paths, so switching redoes them.
         /// </summary>
-        private void SetMultiDrawActive(Boolean active)
+        private void SetMultiDrawActive(bool active)
         {
             if (multiDrawActive == active)
                 return;
@@ -48,7 +48,7 @@ namespace IndirectRendering
         /// MultiDraw.MaxInstanceCount. An oversized stride is logged once and shadows then draw per
         /// batch.
         /// </summary>
-        private Boolean TryPrepareMultiDrawCasters()
+        private bool TryPrepareMultiDrawCasters()
         {
             if (!MultiDraw.Supported || !multiDrawCasters.HasResolver)
                 return false;
@@ -89,10 +89,10 @@ namespace IndirectRendering
             multiDrawArgumentsBuffer = new GraphicsBuffer(
                 GraphicsBuffer.Target.IndirectArguments | GraphicsBuffer.Target.Structured,
                 allocatedViewCapacity * multiDrawCasters.BatchCount *
-                    IndirectArgumentWordCount, sizeof(UInt32));
+                    IndirectArgumentWordCount, sizeof(uint));
             multiDrawCountsBuffer = new GraphicsBuffer(
                 GraphicsBuffer.Target.IndirectArguments | GraphicsBuffer.Target.Structured,
-                allocatedViewCapacity * groupCount, sizeof(UInt32));
+                allocatedViewCapacity * groupCount, sizeof(uint));
             multiDrawPrepareParams.EnsureCapacity(2);
             multiDrawPrepareParams.WritePrepare(0, multiDrawArgumentsBuffer);
             multiDrawPrepareParams.WritePrepare(1, multiDrawCountsBuffer);
@@ -169,8 +169,8 @@ namespace IndirectRendering
         /// The count is at byte (row * group count + group) * 4.
         /// </summary>
         private void RecordMultiDraws(
-            CommandBuffer commandBuffer, MultiDrawPass pass, Int32 viewIndex,
-            List<Int32> drawKeys, Vector4 lightOrigin)
+            CommandBuffer commandBuffer, MultiDrawPass pass, int viewIndex,
+            List<int> drawKeys, Vector4 lightOrigin)
         {
             var groups = multiDrawCasters.Groups;
             var buffer = multiDrawCasters.GeometryBuffer;
@@ -188,7 +188,7 @@ namespace IndirectRendering
                 var paramsPointer = pass.Params.WriteCounted(
                     group, multiDrawArgumentsBuffer, argumentRow + groupData.FirstBatch,
                     groupData.Batches.Count, buffer.IndexBuffer, multiDrawCountsBuffer,
-                    (viewIndex * groups.Count + group) * sizeof(UInt32));
+                    (viewIndex * groups.Count + group) * sizeof(uint));
                 MultiDraw.Record(
                     commandBuffer, paramsPointer, buffer.IndexBuffer, groupData.Material,
                     0, properties);
@@ -219,12 +219,12 @@ namespace IndirectRendering
         /// full group sizes.
         /// </summary>
         private void UpdateMultiDrawMaxCounts(
-            MultiDrawPass pass, Int32[] countByGroup)
+            MultiDrawPass pass, int[] countByGroup)
         {
             var groups = multiDrawCasters.Groups;
             if (pass.PreviousCountByGroup.Length != groups.Count)
             {
-                pass.PreviousCountByGroup = new Int32[groups.Count];
+                pass.PreviousCountByGroup = new int[groups.Count];
                 for (var group = 0; group < groups.Count; group++)
                     pass.PreviousCountByGroup[group] = groups[group].Batches.Count;
             }
@@ -243,11 +243,11 @@ namespace IndirectRendering
         /// <summary>
         /// Shared scratch, reallocated only when the group count changes.
         /// </summary>
-        private Int32[] GetMultiDrawCountScratch()
+        private int[] GetMultiDrawCountScratch()
         {
             var count = multiDrawCasters.Groups.Count;
             if (multiDrawCountByGroupScratch.Length != count)
-                multiDrawCountByGroupScratch = new Int32[count];
+                multiDrawCountByGroupScratch = new int[count];
             return multiDrawCountByGroupScratch;
         }
 
@@ -266,7 +266,7 @@ namespace IndirectRendering
         private static void ReleaseMultiDrawPass(MultiDrawPass pass)
         {
             pass.Params.Dispose();
-            pass.PreviousCountByGroup = Array.Empty<Int32>();
+            pass.PreviousCountByGroup = Array.Empty<int>();
         }
 
         private void ReleaseMultiDrawBuffers()

@@ -84,7 +84,7 @@ namespace IndirectRendering
         /// camera unless viewsOnly. Cascade rows get no entry; the shadow cull kernel fills them.
         /// </summary>
         private void DispatchViewCull(
-            Matrix4x4 viewProjectionMatrix, Int32 instanceCount, Boolean viewsOnly = false)
+            Matrix4x4 viewProjectionMatrix, int instanceCount, bool viewsOnly = false)
         {
             var firstView = viewsOnly ? 0 : 1;
             var viewDataCount = firstView + views.Count;
@@ -124,10 +124,10 @@ namespace IndirectRendering
                     LodParameters = new Vector4(
                         view.LodOrigin.x, view.LodOrigin.y, view.LodOrigin.z, view.LodScale),
                     Sphere = view.Sphere,
-                    ViewIndex = (UInt32)viewRows[viewIndex],
+                    ViewIndex = (uint)viewRows[viewIndex],
                     Flags = view.ShadowCastersOnly ? ViewFlags.ShadowCastersOnly : ViewFlags.None,
                     CullingMask = !viewsOnly && viewIndex < shadowedLightViewMasks.Count ?
-                        (UInt32)shadowedLightViewMasks[viewIndex] : uint.MaxValue,
+                        (uint)shadowedLightViewMasks[viewIndex] : uint.MaxValue,
                 };
                 var firstPlane = viewIndex * ViewPlaneCount;
                 queuedView.Plane0 = viewFrustumPlanes[firstPlane];
@@ -168,13 +168,13 @@ namespace IndirectRendering
             data.Plane5 = PlaneX.ToVector4(planes[5]);
         }
 
-        private Boolean viewsCollected;
+        private bool viewsCollected;
 
         /// <summary>
         /// Hands each running view its row, or -1 when not culled. If CollectViews did not run this
         /// frame, the lists are swapped here. A throwing callback is logged and the rest still run.
         /// </summary>
-        private void RunQueuedViews(Boolean culled)
+        private void RunQueuedViews(bool culled)
         {
             if (!viewsCollected)
                 (queuedViews, runningViews) = (runningViews, queuedViews);

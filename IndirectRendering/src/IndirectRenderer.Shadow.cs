@@ -28,7 +28,7 @@ namespace IndirectRendering
         /// receiver map forces the directional recording to be redone.
         /// </summary>
         private void UpdateShadowReceiverResources(
-            Camera camera, Light directionalLight, Boolean hasShadowWork)
+            Camera camera, Light directionalLight, bool hasShadowWork)
         {
             if (!hasShadowWork)
                 return;
@@ -42,7 +42,7 @@ namespace IndirectRendering
         /// before its own cascade pass.
         /// </summary>
         private void UpdateShadowCommandBufferAttachments(
-            Light directionalLight, Boolean hasShadowWork)
+            Light directionalLight, bool hasShadowWork)
         {
             if (!hasShadowWork)
             {
@@ -163,7 +163,7 @@ namespace IndirectRendering
         }
 
         private void RecordCascadeDraws(
-            CommandBuffer commandBuffer, Int32 viewIndex, List<Int32> batches)
+            CommandBuffer commandBuffer, int viewIndex, List<int> batches)
         {
             foreach (var batchIndex in batches)
             {
@@ -213,9 +213,9 @@ namespace IndirectRendering
             shadowCullParametersBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured,
                 1, Marshal.SizeOf<ShadowCullParameters>());
             shadowCullingPlanesBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured,
-                18, 4 * sizeof(Single));
+                18, 4 * sizeof(float));
             shadowDispatchArgumentsBuffer = new GraphicsBuffer(
-                GraphicsBuffer.Target.IndirectArguments, 3, sizeof(UInt32));
+                GraphicsBuffer.Target.IndirectArguments, 3, sizeof(uint));
             // Forces the dispatch arguments to be uploaded into the new buffer.
             shadowDispatchArguments[0] = 0;
             shadowReceiverMap.EnsureBuffers();
@@ -229,17 +229,17 @@ namespace IndirectRendering
             InvalidateDirectionalShadowRecording();
         }
 
-        private void UploadShadowBuffers(Int32 instanceCount)
+        private void UploadShadowBuffers(int instanceCount)
         {
             // checked casts throw on negative or oversized counts.
             shadowCullParameters[0] = new ShadowCullParameters
             {
-                InstanceCount = checked((UInt32)instanceCount),
-                BatchCount = checked((UInt32)runtimeBatches.Count),
-                VisibleStride = checked((UInt32)visibleStride),
-                PlaneCount = checked((UInt32)shadowVolume.PlaneCount),
+                InstanceCount = checked((uint)instanceCount),
+                BatchCount = checked((uint)runtimeBatches.Count),
+                VisibleStride = checked((uint)visibleStride),
+                PlaneCount = checked((uint)shadowVolume.PlaneCount),
                 LodParameters = cameraLodParameters,
-                CullingMask = (UInt32)directionalCullingMask
+                CullingMask = (uint)directionalCullingMask
             };
             ComputeDispatch.GetDimensions(
                 ComputeDispatch.GetThreadGroupCount(
@@ -249,8 +249,8 @@ namespace IndirectRendering
             if (shadowDispatchArguments[0] != groupsX ||
                 shadowDispatchArguments[1] != groupsY)
             {
-                shadowDispatchArguments[0] = checked((UInt32)groupsX);
-                shadowDispatchArguments[1] = checked((UInt32)groupsY);
+                shadowDispatchArguments[0] = checked((uint)groupsX);
+                shadowDispatchArguments[1] = checked((uint)groupsY);
                 shadowDispatchArgumentsBuffer.SetData(shadowDispatchArguments);
             }
             shadowCullParametersBuffer.SetData(shadowCullParameters);
@@ -261,7 +261,7 @@ namespace IndirectRendering
         /// <summary>
         /// Indexes above 3 throw; callers clamp to MaxDirectionalCascades.
         /// </summary>
-        private static ShadowMapPass GetShadowMapPass(Int32 cascadeIndex)
+        private static ShadowMapPass GetShadowMapPass(int cascadeIndex)
         {
             return cascadeIndex switch
             {

@@ -15,7 +15,7 @@ namespace IndirectRendering
         /// <summary>
         /// While disabled, the callback runs at once with -1, so it is never left waiting.
         /// </summary>
-        public void QueueView(in IndirectView view, Action<Int32> render)
+        public void QueueView(in IndirectView view, Action<int> render)
         {
             if (!Enabled)
             {
@@ -31,7 +31,7 @@ namespace IndirectRendering
         /// ran, so that frame's rows and results stay in place. Returns 5 with view i at row 5 + i,
         /// or -1.
         /// </summary>
-        public Int32 CullViewsNow(ReadOnlySpan<IndirectView> requestedViews)
+        public int CullViewsNow(ReadOnlySpan<IndirectView> requestedViews)
         {
             if (!Enabled || requestedViews.Length == 0 ||
                 lastRenderedFrame == Time.frameCount)
@@ -70,7 +70,7 @@ namespace IndirectRendering
         /// One indirect draw per batch the CPU cull kept for the row. The entry for batch b is row
         /// * batch count + b. Shadow-caster-only views draw with the shadow params.
         /// </summary>
-        public Int32 SubmitViewDraws(Int32 viewIndex, Camera camera)
+        public int SubmitViewDraws(int viewIndex, Camera camera)
         {
             if (viewIndex < 0)
                 return 0;
@@ -110,7 +110,7 @@ namespace IndirectRendering
         /// Draws a culled row with a replacement shader into the camera's target, skipping batches
         /// whose layer is outside the camera's culling mask.
         /// </summary>
-        public void RenderViewWithShader(Int32 viewIndex, Camera camera, Shader shader)
+        public void RenderViewWithShader(int viewIndex, Camera camera, Shader shader)
         {
             if (viewIndex < 0)
                 return;
@@ -128,8 +128,8 @@ namespace IndirectRendering
         }
 
         private void RecordViewDraws(
-            Int32 viewIndex, CommandBuffer commandBuffer, Shader shader,
-            Int32 cullingMask)
+            int viewIndex, CommandBuffer commandBuffer, Shader shader,
+            int cullingMask)
         {
             var count = CopyViewDraws(viewIndex, ref viewDrawsScratch);
             var draws = viewDrawsScratch;
@@ -156,7 +156,7 @@ namespace IndirectRendering
         /// with a stride of 256 starts at 768.
         /// </summary>
         private MaterialPropertyBlock GetViewMaterialProperties(
-            RuntimeBatch runtimeBatch, Int32 viewIndex)
+            RuntimeBatch runtimeBatch, int viewIndex)
         {
             var properties = runtimeBatch.ViewProperties;
             while (properties.Count <= viewIndex)

@@ -62,12 +62,12 @@ namespace IndirectRendering
         /// Rows below this are the camera plus up to four cascades (1 + MaxDirectionalCascades =
         /// 5). Local shadow rows and extra view rows are allocated from row 5 up.
         /// </summary>
-        private const Int32 FixedViewCount = 5;
+        private const int FixedViewCount = 5;
         /// <summary>
         /// The debug validators run at most once per this many frames, because the visible range
         /// check reads the GPU buffer back.
         /// </summary>
-        private const Int32 DiagnosticsFrameInterval = 300;
+        private const int DiagnosticsFrameInterval = 300;
         private readonly IndirectRendererShaders shaders;
         private readonly InstanceOverrideStore overrideStore;
         private readonly GpuInstanceBuffer gpuInstances;
@@ -81,47 +81,47 @@ namespace IndirectRendering
         /// the native arrays the cull job reads.
         /// </summary>
         private BatchCullFlags[] batchCullFlagsSource = Array.Empty<BatchCullFlags>();
-        private Int32[] batchCullGroupsSource = Array.Empty<Int32>();
-        private Int32[] batchCullLayerBitsSource = Array.Empty<Int32>();
+        private int[] batchCullGroupsSource = Array.Empty<int>();
+        private int[] batchCullLayerBitsSource = Array.Empty<int>();
         private BatchCellGrid batchCells;
         private NativeArray<BatchCullView> batchCullViews;
         private NativeArray<float4> batchCullPlanes;
         private NativeArray<BatchCullFlags> batchCullFlags;
-        private NativeArray<Int32> batchCullGroups;
-        private NativeArray<Int32> batchCullLayerBits;
-        private Int32 batchCullGroupCount;
+        private NativeArray<int> batchCullGroups;
+        private NativeArray<int> batchCullLayerBits;
+        private int batchCullGroupCount;
         /// <summary>
         /// Lowest batch index whose cull flags changed; MarkBatchCullFlagsDirty only ever lowers
         /// it.
         /// </summary>
-        private Int32 batchCullFlagsDirtyStart;
+        private int batchCullFlagsDirtyStart;
         /// <summary>
         /// Cull job output is laid out row by row with a stride of the culled batch count. Row r's
         /// draws and keys start at r * culledBatchCount, and batchDrawCounts[r] / batchKeyCounts[r]
         /// say how many are valid.
         /// </summary>
         private NativeArray<BatchDraw> batchDraws;
-        private NativeArray<Int32> batchDrawCounts;
-        private NativeArray<Int32> batchKeys;
-        private NativeArray<Int32> batchKeyCounts;
-        private NativeArray<Int32> batchGroupCounts;
+        private NativeArray<int> batchDrawCounts;
+        private NativeArray<int> batchKeys;
+        private NativeArray<int> batchKeyCounts;
+        private NativeArray<int> batchGroupCounts;
         private BatchDraw[] viewDrawsScratch = Array.Empty<BatchDraw>();
         /// <summary>
         /// One summary entry per row; BatchIndex -1 means the row culled nothing.
         /// </summary>
         private NativeArray<BatchDraw> rowBounds;
         private JobHandle batchCullHandle;
-        private Boolean batchCullScheduled;
+        private bool batchCullScheduled;
         /// <summary>
         /// Sizes captured when the cull was scheduled. Readers index with these rather than the
         /// live counts, so batches or rows added since that cull are never read.
         /// </summary>
-        private Int32 culledBatchCount;
-        private Int32 culledRowCount;
-        private Int32 culledGroupCount;
+        private int culledBatchCount;
+        private int culledRowCount;
+        private int culledGroupCount;
 
-        private const Int32 DepthSortBucketCount = 32;
-        private const Single DepthSortNearDistance = 1.0f;
+        private const int DepthSortBucketCount = 32;
+        private const float DepthSortNearDistance = 1.0f;
         private static readonly int DepthSortScratchId = Shader.PropertyToID("_DepthSortScratch");
         private static readonly int DepthSortCameraPositionId =
             Shader.PropertyToID("_DepthSortCameraPosition");
@@ -132,39 +132,39 @@ namespace IndirectRendering
         /// The top bit of BatchData.VisibleCapacityAndFlags marks shadow-eligible batches, so a
         /// batch's visible capacity has to stay below 2^31.
         /// </summary>
-        private const UInt32 ShadowCasterBatchFlag = 0x80000000;
-        private const Int32 MinimumVisibleRangeHeadroom = 16;
+        private const uint ShadowCasterBatchFlag = 0x80000000;
+        private const int MinimumVisibleRangeHeadroom = 16;
         private BatchData[] batchData = Array.Empty<BatchData>();
-        private UInt32[] batchVisibleOffsets = Array.Empty<UInt32>();
-        private UInt32[] batchArguments = Array.Empty<UInt32>();
+        private uint[] batchVisibleOffsets = Array.Empty<uint>();
+        private uint[] batchArguments = Array.Empty<uint>();
         private GraphicsBuffer batchDataBuffer;
         private GraphicsBuffer visibleOffsetsBuffer;
         private GraphicsBuffer batchArgumentsBuffer;
         private GraphicsBuffer indirectArgumentsBuffer;
         private GraphicsBuffer visibleInstanceIndicesBuffer;
         private GraphicsBuffer depthSortScratchBuffer;
-        private Int32 batchCapacity;
-        private Int32 visibleStride;
+        private int batchCapacity;
+        private int visibleStride;
         /// <summary>
         /// View rows the layout is sized for. It starts at the five fixed rows and grows in
         /// EnsureViewCapacity; allocatedViewCapacity is what the GPU buffers were last built with.
         /// </summary>
-        private Int32 viewCapacity = FixedViewCount;
-        private Int32 allocatedViewCapacity;
-        private Int32 layoutBatchCount;
-        private Boolean layoutDirty = true;
+        private int viewCapacity = FixedViewCount;
+        private int allocatedViewCapacity;
+        private int layoutBatchCount;
+        private bool layoutDirty = true;
         /// <summary>
         /// Per-batch record read by the clear kernel: index count, start index, base vertex and a
         /// zero pad word.
         /// </summary>
-        private const Int32 BatchArgumentWordCount = 4;
+        private const int BatchArgumentWordCount = 4;
         private Vector4 cameraLodParameters;
-        internal const Int32 MaxDirectionalCascades = 4;
-        private static readonly Int32 ViewsId = Shader.PropertyToID("_Views");
-        private static readonly Int32 ViewCountId = Shader.PropertyToID("_ViewCount");
-        private static readonly Int32 VisibleStrideId = Shader.PropertyToID("_VisibleStride");
-        private static readonly Int32 ViewPositionId = Shader.PropertyToID("_PRITAZOViewPosition");
-        private static readonly Int32 ShadowLightOriginId =
+        internal const int MaxDirectionalCascades = 4;
+        private static readonly int ViewsId = Shader.PropertyToID("_Views");
+        private static readonly int ViewCountId = Shader.PropertyToID("_ViewCount");
+        private static readonly int VisibleStrideId = Shader.PropertyToID("_VisibleStride");
+        private static readonly int ViewPositionId = Shader.PropertyToID("_PRITAZOViewPosition");
+        private static readonly int ShadowLightOriginId =
             Shader.PropertyToID("_PRITAZOShadowLightOrigin");
         /// <summary>
         /// Culling orientations for the six point-light faces, in the same face order as
@@ -200,15 +200,15 @@ namespace IndirectRendering
             Quaternion.LookRotation(Vector3.back, Vector3.down)
         };
         private static readonly Vector3 PointShadowFaceDrawScale = new Vector3(-1, 1, -1);
-        private const Single LocalShadowDepthBias = 1;
-        private const Single LocalShadowSlopeDepthBias = 1;
+        private const float LocalShadowDepthBias = 1;
+        private const float LocalShadowSlopeDepthBias = 1;
         /// <summary>
         /// One degree wider than the 90 degree face that is drawn, so neighbouring culling frusta
         /// overlap and casters on a face edge are kept.
         /// </summary>
-        private const Single PointShadowFaceFieldOfView = 91;
-        private const Single PointShadowCullPadding = 0.4f;
-        private const Int32 PointShadowFaceCount = 6;
+        private const float PointShadowFaceFieldOfView = 91;
+        private const float PointShadowCullPadding = 0.4f;
+        private const int PointShadowFaceCount = 6;
         private bool localShadowCasterChangesOverflowed;
         private GraphicsBuffer emptyShadowArgumentsBuffer;
         /// <summary>
@@ -217,51 +217,51 @@ namespace IndirectRendering
         /// </summary>
         private IndirectRenderer.MultiDrawPass[] cascadeMultiDrawPasses =
             CreateMultiDrawPasses(MaxDirectionalCascades);
-        private int[] multiDrawCountByGroupScratch = Array.Empty<Int32>();
+        private int[] multiDrawCountByGroupScratch = Array.Empty<int>();
         private MultiDraw.ParamsBlock multiDrawPrepareParams = new MultiDraw.ParamsBlock();
         private readonly MultiDrawCasterSet multiDrawCasters;
-        private Boolean multiDrawOverflowLogged;
+        private bool multiDrawOverflowLogged;
         private GraphicsBuffer multiDrawArgumentsBuffer;
         private GraphicsBuffer multiDrawCountsBuffer;
         private GraphicsBuffer multiDrawBuffersCasterBatches;
-        private Int32 multiDrawBuffersViewCapacity;
-        private Boolean multiDrawActive;
+        private int multiDrawBuffersViewCapacity;
+        private bool multiDrawActive;
         private DirectionalShadowVolume shadowVolume = new DirectionalShadowVolume();
         /// <summary>
         /// Entry count of the cascade sphere buffer and of its reset array. The depth sort scratch
         /// buffer is also sized as this many visible strides.
         /// </summary>
-        private const Int32 ShadowCascadeSphereCaptureCount = 5;
+        private const int ShadowCascadeSphereCaptureCount = 5;
         /// <summary>
         /// Random write register through which the cascade capture draw writes the sphere buffer.
         /// </summary>
-        private const Int32 ShadowCascadeCaptureWriteTarget = 1;
+        private const int ShadowCascadeCaptureWriteTarget = 1;
         private IndirectRenderer.ShadowCullParameters[] shadowCullParameters =
             new IndirectRenderer.ShadowCullParameters[1];
         /// <summary>
         /// Indirect dispatch group counts (x, y, z). EnsureShadowFixedBuffers resets x to 0 so the
         /// first upload into a new buffer always sees a change.
         /// </summary>
-        private UInt32[] shadowDispatchArguments = new UInt32[] { 0, 1, 1 };
+        private uint[] shadowDispatchArguments = new uint[] { 0, 1, 1 };
         private GraphicsBuffer shadowCullParametersBuffer;
         private GraphicsBuffer shadowCullingPlanesBuffer;
         private GraphicsBuffer shadowDispatchArgumentsBuffer;
         private GraphicsBuffer shadowCascadeSpheresBuffer;
         private ShadowReceiverMap shadowReceiverMap;
-        private Int32 shadowCascadeCount;
+        private int shadowCascadeCount;
         private Vector4[] shadowCascadeSpheresReset = new Vector4[ShadowCascadeSphereCaptureCount];
-        private Int32 directionalCullingMask;
-        private Int32 recordedShadowCullingMask;
+        private int directionalCullingMask;
+        private int recordedShadowCullingMask;
         private Material shadowCascadeCaptureMaterial;
         /// <summary>
         /// -1 never equals a real recording version, so the first shadow frame always records.
         /// </summary>
-        private Int32 recordedShadowVersion = -1;
-        private List<Int32> recordedShadowBatches = new List<Int32>();
-        private List<Int32> shadowBatchesScratch = new List<Int32>();
+        private int recordedShadowVersion = -1;
+        private List<int> recordedShadowBatches = new List<int>();
+        private List<int> shadowBatchesScratch = new List<int>();
         private Light shadowCommandBufferLight;
         private CommandBuffer[] shadowCommandBuffers = new CommandBuffer[MaxDirectionalCascades];
-        private Int32 attachedShadowCascadeCount;
+        private int attachedShadowCascadeCount;
         private static readonly int MultiDrawBatchesId = Shader.PropertyToID("_MultiDrawBatches");
         private static readonly int MultiDrawArgumentsId =
             Shader.PropertyToID("_MultiDrawArguments");
@@ -276,13 +276,13 @@ namespace IndirectRendering
         private static readonly int CasterTexcoordsId = Shader.PropertyToID("_PRITAZOCasterTexcoords");
         private static readonly int CasterBatchParametersId =
             Shader.PropertyToID("_PRITAZOCasterBatchParameters");
-        private static readonly Int32 ShadowCullingPlanesId =
+        private static readonly int ShadowCullingPlanesId =
             Shader.PropertyToID("_ShadowCullingPlanes");
-        private static readonly Int32 ShadowCullParametersId =
+        private static readonly int ShadowCullParametersId =
             Shader.PropertyToID("_ShadowCullParameters");
-        private static readonly Int32 ShadowCascadeCountId =
+        private static readonly int ShadowCascadeCountId =
             Shader.PropertyToID("_ShadowCascadeCount");
-        private static readonly String[] ShadowCascadeCommandBufferNames =
+        private static readonly string[] ShadowCascadeCommandBufferNames =
         {
             "PRITAZO Indirect Directional Shadow Cascade 0",
             "PRITAZO Indirect Directional Shadow Cascade 1",
@@ -313,10 +313,10 @@ namespace IndirectRendering
         }
 
         public static IndirectRenderer Current { get; private set; }
-        public Boolean AcceptsRegistrations { get; private set; } = true;
-        public Boolean Enabled { get; private set; } = true;
-        private Int32 nextTopologyValidationFrame = DiagnosticsFrameInterval;
-        private Int32 nextVisibleRangeValidationFrame = DiagnosticsFrameInterval;
+        public bool AcceptsRegistrations { get; private set; } = true;
+        public bool Enabled { get; private set; } = true;
+        private int nextTopologyValidationFrame = DiagnosticsFrameInterval;
+        private int nextVisibleRangeValidationFrame = DiagnosticsFrameInterval;
         /// <summary>
         /// A slot index is also the instance's index in the GPU instance buffer. HighWaterMark
         /// bounds how far the GPU kernels scan.
@@ -330,55 +330,55 @@ namespace IndirectRendering
         /// views and viewRows run in parallel: views[i] is culled into indirect row viewRows[i].
         /// </summary>
         private List<IndirectView> views = new List<IndirectView>();
-        private List<Int32> viewRows = new List<Int32>();
+        private List<int> viewRows = new List<int>();
         /// <summary>
         /// Row of the first queued view this frame; RunQueuedViews hands out queuedViewStart + i.
         /// </summary>
-        private Int32 queuedViewStart = FixedViewCount;
-        private Int32 viewRowCount = FixedViewCount;
+        private int queuedViewStart = FixedViewCount;
+        private int viewRowCount = FixedViewCount;
         /// <summary>
         /// -1 until Render runs. CullViewsNow compares it with Time.frameCount.
         /// </summary>
-        private Int32 lastRenderedFrame = -1;
+        private int lastRenderedFrame = -1;
         private readonly Plane[] cameraFrustumPlanes = new Plane[6];
         private readonly Plane[] viewPlanes = new Plane[6];
         /// <summary>
         /// Six planes per entry of views, packed as (normal, distance).
         /// </summary>
         private Vector4[] viewFrustumPlanes = Array.Empty<Vector4>();
-        private const Int32 ViewPlaneCount = 6;
+        private const int ViewPlaneCount = 6;
         private ViewData[] viewData = Array.Empty<ViewData>();
         private GraphicsBuffer viewDataBuffer;
         private CommandBuffer replacementCommandBuffer;
         private readonly ReplacementMaterialCache replacementMaterials =
             new ReplacementMaterialCache();
-        private const Single LocalShadowMoveMargin = 1.0f;
-        private const Single LocalShadowCameraMargin = 4.0f;
-        private const Int32 MaxLocalShadowCasterChanges = 256;
-        private const Int32 LocalShadowRecordingGrowthLimit = 2;
-        private const Int32 LocalShadowRecordingMinimumLimit = 16;
+        private const float LocalShadowMoveMargin = 1.0f;
+        private const float LocalShadowCameraMargin = 4.0f;
+        private const int MaxLocalShadowCasterChanges = 256;
+        private const int LocalShadowRecordingGrowthLimit = 2;
+        private const int LocalShadowRecordingMinimumLimit = 16;
         private readonly List<LocalShadowBuffer> localShadowBuffers = new List<LocalShadowBuffer>();
-        private readonly Dictionary<Int32, LocalShadowBuffer> localShadowBufferByLightId = 
-            new Dictionary<Int32, LocalShadowBuffer>();
+        private readonly Dictionary<int, LocalShadowBuffer> localShadowBufferByLightId = 
+            new Dictionary<int, LocalShadowBuffer>();
         private readonly Stack<LocalShadowBuffer> freeLocalShadowBuffers = 
             new Stack<LocalShadowBuffer>();
         private readonly List<LocalShadowBuffer> visibleLocalShadowBuffers =
             new List<LocalShadowBuffer>();
         private readonly ContiguousRangeAllocator localShadowRows = new ContiguousRangeAllocator();
-        private readonly List<Int32> shadowedLightViewMasks = new List<Int32>();
+        private readonly List<int> shadowedLightViewMasks = new List<int>();
         /// <summary>
         /// Pending caster bounds, each with a sort key. The key is a batch index, or ~group (always
         /// negative) for multi-draw groups; group entries are kept at the front of the list.
         /// </summary>
-        private readonly List<(Bounds, Int32)> localShadowCasterChanges = 
-            new List<(Bounds, Int32)>();
-        private List<Int32> localShadowCulledDrawsScratch = new List<Int32>();
-        private List<Int32> localShadowUnionDrawsScratch = new List<Int32>();
+        private readonly List<(Bounds, int)> localShadowCasterChanges = 
+            new List<(Bounds, int)>();
+        private List<int> localShadowCulledDrawsScratch = new List<int>();
+        private List<int> localShadowUnionDrawsScratch = new List<int>();
         private readonly Plane[] localShadowPlanesScratch = new Plane[6];
         /// <summary>
         /// Mark counter for the mark-and-sweep in CollectShadowedLights.
         /// </summary>
-        private Int32 localShadowCollection;
+        private int localShadowCollection;
 
         /// <summary>
         /// After this, Register returns an invalid handle, and SetInstanceOverride and Unregister
@@ -394,7 +394,7 @@ namespace IndirectRendering
         /// is rebuilt on the next enabled frame, and queued callbacks run with -1 so none is left
         /// waiting.
         /// </summary>
-        public void SetEnabled(Boolean enabled)
+        public void SetEnabled(bool enabled)
         {
             if (Enabled == enabled)
                 return;
@@ -406,7 +406,7 @@ namespace IndirectRendering
             RunQueuedViews(false);
         }
 
-        public void SetMinimumScreenFraction(Single fraction)
+        public void SetMinimumScreenFraction(float fraction)
         {
             minimumScreenFraction = fraction;
         }
@@ -416,7 +416,7 @@ namespace IndirectRendering
         /// directional shadow volume, and views follow from entry 2; with viewsOnly the views start
         /// at 0. Each entry writes only its own Row.
         /// </summary>
-        private void ScheduleBatchCull(Boolean viewsOnly = false)
+        private void ScheduleBatchCull(bool viewsOnly = false)
         {
             // A running job still reads the native arrays resized below, so it has to finish
             // first.
@@ -542,7 +542,7 @@ namespace IndirectRendering
             culledGroupCount = batchCullGroupCount;
         }
 
-        private void MarkBatchCullFlagsDirty(Int32 batchIndex)
+        private void MarkBatchCullFlagsDirty(int batchIndex)
         {
             batchCullFlagsDirtyStart = Mathf.Min(
                 batchCullFlagsDirtyStart, batchIndex);
@@ -553,7 +553,7 @@ namespace IndirectRendering
         /// batchCount entries of the native arrays, which EnsureCapacity may have re-created
         /// uninitialised.
         /// </summary>
-        private void UploadBatchCullFlags(Int32 batchCount)
+        private void UploadBatchCullFlags(int batchCount)
         {
             if (batchCullFlagsSource.Length < batchCount)
             {
@@ -580,8 +580,8 @@ namespace IndirectRendering
             NativeArrayX.EnsureCapacity(ref batchCullGroups, batchCount, 16);
             NativeArrayX.EnsureCapacity(ref batchCullLayerBits, batchCount, 16);
             NativeArray<BatchCullFlags>.Copy(batchCullFlagsSource, 0, batchCullFlags, 0, batchCount);
-            NativeArray<Int32>.Copy(batchCullGroupsSource, 0, batchCullGroups, 0, batchCount);
-            NativeArray<Int32>.Copy(batchCullLayerBitsSource, 0, batchCullLayerBits, 0, batchCount);
+            NativeArray<int>.Copy(batchCullGroupsSource, 0, batchCullGroups, 0, batchCount);
+            NativeArray<int>.Copy(batchCullLayerBitsSource, 0, batchCullLayerBits, 0, batchCount);
         }
 
         /// <summary>
@@ -589,9 +589,9 @@ namespace IndirectRendering
         /// views consecutive plane ranges.
         /// </summary>
         private BatchCullView CreateCullView(
-            Plane[] planes, Int32 planeCount, Vector3 lodOrigin, Single lodScale, Int32 row,
-            BatchCullFlags requiredFlags, BatchCullFlags excludedFlags, Int32 cullingMask,
-            ref Int32 planeStart)
+            Plane[] planes, int planeCount, Vector3 lodOrigin, float lodScale, int row,
+            BatchCullFlags requiredFlags, BatchCullFlags excludedFlags, int cullingMask,
+            ref int planeStart)
         {
             for (var plane = 0; plane < planeCount; plane++)
             {
@@ -628,7 +628,7 @@ namespace IndirectRendering
         /// Copies one row's draws into a reusable array, growing it to a power of two (37 draws →
         /// 64 slots). Rows the last cull did not cover return 0.
         /// </summary>
-        private Int32 CopyViewDraws(Int32 viewIndex, ref BatchDraw[] draws)
+        private int CopyViewDraws(int viewIndex, ref BatchDraw[] draws)
         {
             if (culledBatchCount == 0 || viewIndex >= culledRowCount)
                 return 0;
@@ -645,7 +645,7 @@ namespace IndirectRendering
         /// Callers search these lists with binary search, so each row's keys have to come out of
         /// the job in ascending order.
         /// </summary>
-        private void CollectDrawKeys(Int32 viewIndex, List<Int32> keys)
+        private void CollectDrawKeys(int viewIndex, List<int> keys)
         {
             keys.Clear();
             if (culledBatchCount == 0 || viewIndex >= culledRowCount)
@@ -660,7 +660,7 @@ namespace IndirectRendering
         /// Per-group visible batch counts for one row. A row the last cull did not cover reports
         /// every batch of each group as an upper bound. Groups added since the cull report 0.
         /// </summary>
-        private void FillRowGroupCounts(Int32 viewIndex, Int32[] countByGroup)
+        private void FillRowGroupCounts(int viewIndex, int[] countByGroup)
         {
             var groups = multiDrawCasters.Groups;
             var rowCulled = culledBatchCount != 0 && viewIndex < culledRowCount;
@@ -672,7 +672,7 @@ namespace IndirectRendering
             }
         }
 
-        private BatchDraw GetRowBounds(Int32 viewIndex)
+        private BatchDraw GetRowBounds(int viewIndex)
         {
             return culledBatchCount != 0 && viewIndex < culledRowCount ?
                 rowBounds[viewIndex] : new BatchDraw { BatchIndex = -1 };
@@ -701,7 +701,7 @@ namespace IndirectRendering
         /// drawStart. The kernel also reads batchArgumentsBuffer for the other per-batch words.
         /// </summary>
         private void ClearInstanceCounts(
-            GraphicsBuffer arguments, Int32 drawStart, Int32 drawCount)
+            GraphicsBuffer arguments, int drawStart, int drawCount)
         {
             if (drawCount == 0)
                 return;
@@ -724,7 +724,7 @@ namespace IndirectRendering
         /// </summary>
         private void RecordClearInstanceCounts(
             CommandBuffer commandBuffer, GraphicsBuffer arguments,
-            Int32 drawStart, Int32 drawCount)
+            int drawStart, int drawCount)
         {
             if (drawCount == 0)
                 return;
@@ -757,8 +757,8 @@ namespace IndirectRendering
             foreach (var runtimeBatch in runtimeBatches)
             {
                 var capacity = GetVisibleRangeCapacity(runtimeBatch.RegisteredInstanceCount);
-                runtimeBatch.VisibleOffset = (UInt32)visibleCapacity;
-                runtimeBatch.VisibleCapacity = (UInt32)capacity;
+                runtimeBatch.VisibleOffset = (uint)visibleCapacity;
+                runtimeBatch.VisibleCapacity = (uint)capacity;
                 // checked throws OverflowException on a total beyond Int32 instead of wrapping the
                 // offsets.
                 visibleCapacity = checked(visibleCapacity + capacity);
@@ -776,10 +776,10 @@ namespace IndirectRendering
                 visibleStride = Mathf.Max(visibleStride, nextVisibleStride);
                 visibleInstanceIndicesBuffer = new GraphicsBuffer(
                     GraphicsBuffer.Target.Structured, checked(visibleStride * viewCapacity),
-                    sizeof(UInt32));
+                    sizeof(uint));
                 depthSortScratchBuffer?.Release();
                 depthSortScratchBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured,
-                    visibleStride * ShadowCascadeSphereCaptureCount, sizeof(Int32));
+                    visibleStride * ShadowCascadeSphereCaptureCount, sizeof(int));
                 // Material blocks still reference the released buffers; bumping the version makes
                 // them rebind on next use.
                 InvalidateMaterialBindings();
@@ -793,15 +793,15 @@ namespace IndirectRendering
                 batchDataBuffer = new GraphicsBuffer(
                     GraphicsBuffer.Target.Structured, batchCapacity, Marshal.SizeOf<BatchData>());
                 visibleOffsetsBuffer = new GraphicsBuffer(
-                    GraphicsBuffer.Target.Structured, batchCapacity, sizeof(UInt32));
+                    GraphicsBuffer.Target.Structured, batchCapacity, sizeof(uint));
                 batchArgumentsBuffer = new GraphicsBuffer(
                     GraphicsBuffer.Target.Structured, batchCapacity,
-                    BatchArgumentWordCount * sizeof(UInt32));
+                    BatchArgumentWordCount * sizeof(uint));
                 // One 5-word entry per batch per view row. The entry index is row * batch count +
                 // batch.
                 indirectArgumentsBuffer = new GraphicsBuffer(
                     GraphicsBuffer.Target.IndirectArguments | GraphicsBuffer.Target.Structured,
-                    viewCapacity * batchCapacity * IndirectArgumentWordCount, sizeof(UInt32));
+                    viewCapacity * batchCapacity * IndirectArgumentWordCount, sizeof(uint));
                 InvalidateMaterialBindings();
             }
 
@@ -855,7 +855,7 @@ namespace IndirectRendering
         /// Zero instances need no range. Otherwise the count gets half its size or 16 as headroom,
         /// whichever is larger: 1 → 17, 10 → 26, 100 → 150.
         /// </summary>
-        private static Int32 GetVisibleRangeCapacity(Int32 registeredInstanceCount)
+        private static int GetVisibleRangeCapacity(int registeredInstanceCount)
         {
             if (registeredInstanceCount == 0)
                 return 0;
@@ -877,7 +877,7 @@ namespace IndirectRendering
         /// </summary>
         private MaterialPropertyBlock BindInstanceBuffers(
             BoundProperties properties, GraphicsBuffer visibleOffsets,
-            Int32 visibleOffsetIndex, Int32 viewBase)
+            int visibleOffsetIndex, int viewBase)
         {
             var block = properties.Block;
             if (properties.Version == materialBindingsVersion)
@@ -948,21 +948,21 @@ namespace IndirectRendering
         /// </summary>
         internal sealed class RuntimeBatch
         {
-            internal Int32 Index;
-            internal Int32 SubMeshIndex;
-            internal Int32 RegisteredInstanceCount;
-            internal UInt32 VisibleOffset;
-            internal UInt32 VisibleCapacity;
+            internal int Index;
+            internal int SubMeshIndex;
+            internal int RegisteredInstanceCount;
+            internal uint VisibleOffset;
+            internal uint VisibleCapacity;
             internal float3 WorldBoundsMinimum;
             internal float3 WorldBoundsMaximum;
             internal Mesh Mesh;
             internal RenderParams CameraRenderParams;
             internal RenderParams ShadowRenderParams;
             internal Bounds MeshBounds;
-            internal Boolean ShadowEligible;
-            internal Int32 ShadowCasterPass;
-            internal Boolean MultiDrawCaster;
-            internal Int32 MultiDrawGroup;
+            internal bool ShadowEligible;
+            internal int ShadowCasterPass;
+            internal bool MultiDrawCaster;
+            internal int MultiDrawGroup;
             internal GraphicsBuffer.IndirectDrawIndexedArgs DrawArguments;
             internal readonly List<BoundProperties> ViewProperties = new List<BoundProperties>();
             internal Bounds WorldBounds => 
@@ -977,7 +977,7 @@ namespace IndirectRendering
         internal sealed class BoundProperties
         {
             internal readonly MaterialPropertyBlock Block = new MaterialPropertyBlock();
-            internal Int32 Version = -1;
+            internal int Version = -1;
         }
 
         /// <summary>
@@ -987,10 +987,10 @@ namespace IndirectRendering
         private struct BatchData
         {
             internal Vector3 LocalBoundsCenter;
-            internal UInt32 VisibleOffset;
+            internal uint VisibleOffset;
             internal Vector3 LocalBoundsExtents;
-            internal UInt32 VisibleCapacityAndFlags;
-            internal UInt32 LayerMask;
+            internal uint VisibleCapacityAndFlags;
+            internal uint LayerMask;
         }
 
         /// <summary>
@@ -1000,7 +1000,7 @@ namespace IndirectRendering
         private struct QueuedView
         {
             internal IndirectView View;
-            internal Action<Int32> Render;
+            internal Action<int> Render;
         }
 
         /// <summary>
@@ -1009,12 +1009,12 @@ namespace IndirectRendering
         /// </summary>
         private struct ShadowCullParameters
         {
-            internal UInt32 InstanceCount;
-            internal UInt32 BatchCount;
-            internal UInt32 VisibleStride;
-            internal UInt32 PlaneCount;
+            internal uint InstanceCount;
+            internal uint BatchCount;
+            internal uint VisibleStride;
+            internal uint PlaneCount;
             internal Vector4 LodParameters;
-            internal UInt32 CullingMask;
+            internal uint CullingMask;
         }
 
         /// <summary>
@@ -1031,13 +1031,13 @@ namespace IndirectRendering
             internal Vector4 Plane5;
             internal Vector4 LodParameters;
             internal Vector4 Sphere;
-            internal UInt32 ViewIndex;
+            internal uint ViewIndex;
             internal ViewFlags Flags;
-            internal UInt32 CullingMask;
+            internal uint CullingMask;
         }
 
         [Flags]
-        private enum ViewFlags : UInt32
+        private enum ViewFlags : uint
         {
             None = 0,
             ShadowCastersOnly = 1,
@@ -1208,8 +1208,8 @@ namespace IndirectRendering
                 UnityEngine.Object.Destroy(shadowCascadeCaptureMaterial);
             shadowCascadeCaptureMaterial = null;
             batchData = Array.Empty<BatchData>();
-            batchVisibleOffsets = Array.Empty<UInt32>();
-            batchArguments = Array.Empty<UInt32>();
+            batchVisibleOffsets = Array.Empty<uint>();
+            batchArguments = Array.Empty<uint>();
             batchCapacity = 0;
             visibleStride = 0;
             allocatedViewCapacity = 0;
@@ -1240,7 +1240,7 @@ namespace IndirectRendering
         /// <summary>
         /// Batches are created lazily the first time an id past the current list is used.
         /// </summary>
-        private RuntimeBatch GetRuntimeBatch(Int32 batchId)
+        private RuntimeBatch GetRuntimeBatch(int batchId)
         {
             if (batchId >= runtimeBatches.Count)
                 SyncRuntimeBatches();
@@ -1253,7 +1253,7 @@ namespace IndirectRendering
         /// </summary>
         private static IndirectInstanceData PackInstance(
             RuntimeBatch runtimeBatch, Matrix4x4 objectToWorld, Vector4 lodRange,
-            Int32 overrideIndex)
+            int overrideIndex)
         {
             var worldToObject = default(Matrix4x4);
             Matrix4x4.Inverse3DAffine(objectToWorld, ref worldToObject);
@@ -1325,14 +1325,14 @@ namespace IndirectRendering
             runtimeBatch.RegisteredInstanceCount--;
         }
 
-        public Int32 AllocateOverride() => overrideStore.Allocate();
+        public int AllocateOverride() => overrideStore.Allocate();
         /// <summary>
         /// The store has to be an InstanceOverrideStore&lt;T&gt; for this T; otherwise the cast
         /// throws InvalidCastException.
         /// </summary>
-        public void UpdateOverride<T>(Int32 overrideIndex, in T data) where T : struct =>
+        public void UpdateOverride<T>(int overrideIndex, in T data) where T : struct =>
             ((InstanceOverrideStore<T>)(object)overrideStore).Update(overrideIndex, in data);
-        public void ReleaseOverride(Int32 overrideIndex) => overrideStore.Release(overrideIndex);
+        public void ReleaseOverride(int overrideIndex) => overrideStore.Release(overrideIndex);
 
         public void Dispose()
         {
