@@ -125,11 +125,11 @@ namespace IndirectRendering.Burst
             inverse.c1.w = slot.BatchIndex + 1.0f;
             // The world-space LOD reference point and LodDistances go into objectToWorld's bottom
             // row. Readers must not treat that row as affine.
-            var localReference = math.transform(matrix, slot.LocalLodReference);
+            var worldLodReference = math.transform(matrix, slot.LocalLodReference);
             var objectToWorld = matrix;
-            objectToWorld.c0.w = localReference.x;
-            objectToWorld.c1.w = localReference.y;
-            objectToWorld.c2.w = localReference.z;
+            objectToWorld.c0.w = worldLodReference.x;
+            objectToWorld.c1.w = worldLodReference.y;
+            objectToWorld.c2.w = worldLodReference.z;
             objectToWorld.c3.w = slot.LodDistances;
             // Read before the overwrite; the stored position becomes next call's PreviousPosition.
             var previousPosition = slot.Position;

@@ -53,13 +53,13 @@ namespace IndirectRendering.Burst
             var accumulatedBoundsMinimum = new NativeArray<float3>
             (
                 BatchCount,
-                Unity.Collections.Allocator.Temp,
+                Allocator.Temp,
                 NativeArrayOptions.UninitializedMemory
             );
             var accumulatedBoundsMaximum = new NativeArray<float3>
             (
                 BatchCount,
-                Unity.Collections.Allocator.Temp,
+                Allocator.Temp,
                 NativeArrayOptions.UninitializedMemory
             );
 
@@ -73,9 +73,9 @@ namespace IndirectRendering.Burst
 
             var sphereCenter = view.Sphere.xyz;
             var sphereRadiusSquared = view.Sphere.w * view.Sphere.w;
-            for (var cellOffset = 0; cellOffset < CellCount; cellOffset++)
+            for (var cellIndex = 0; cellIndex < CellCount; cellIndex++)
             {
-                var cell = Cells[cellOffset];
+                var cell = Cells[cellIndex];
                 if (!IntersectsView(
                         view,
                         sphereCenter,
@@ -145,7 +145,7 @@ namespace IndirectRendering.Burst
             // Groups with a kept, excluded batch; each gets one key below.
             var excludedGroups = new NativeArray<bool>(
                 GroupCount,
-                Unity.Collections.Allocator.Temp,
+                Allocator.Temp,
                 NativeArrayOptions.ClearMemory
             );
 

@@ -30,8 +30,8 @@ namespace IndirectRendering.Burst {
             byte combinedVisibility = 0;
             // Inverted seeds let the first row replace them. If RowCount is zero, the batch stays
             // invisible with a box whose minimum lies above its maximum.
-            float3 combinedCenterMinimum = new float3(float.MaxValue);
-            float3 combinedCenterMaximum = new float3(float.MinValue);
+            float3 combinedMinimum = new float3(float.MaxValue);
+            float3 combinedMaximum = new float3(float.MinValue);
 
             for (int row = 0; row < RowCount; row++) {
                 // Rows are stored back to back. With RowOffsets {0, 64}, batch 3 reads indices 3
@@ -39,13 +39,13 @@ namespace IndirectRendering.Burst {
                 int i = RowOffsets[row] + batchIndex;
                 // A batch is visible if any row is nonzero.
                 combinedVisibility |= Visibility[i];
-                combinedCenterMinimum = math.min(combinedCenterMinimum, BoundsMinimum[i]);
-                combinedCenterMaximum = math.max(combinedCenterMaximum, BoundsMaximum[i]);
+                combinedMinimum = math.min(combinedMinimum, BoundsMinimum[i]);
+                combinedMaximum = math.max(combinedMaximum, BoundsMaximum[i]);
             }
 
             Result[batchIndex] = combinedVisibility;
-            ResultMinimum[batchIndex] = combinedCenterMinimum;
-            ResultMaximum[batchIndex] = combinedCenterMaximum;
+            ResultMinimum[batchIndex] = combinedMinimum;
+            ResultMaximum[batchIndex] = combinedMaximum;
         }
     }
 }
