@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J16: the Burst jobs, run as managed code on the stand-in through Run/Schedule as the main
+// The Burst jobs, run as managed code on the stand-in through Run/Schedule as the main
 // assembly calls them.
 public class BurstJobTests
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J6: a camera frame: the CPU cull's draws and the GPU view cull dispatch.
+// A camera frame: the CPU cull's draws and the GPU view cull dispatch.
 public class CameraFrameTests : RendererTest
 {
     static readonly int InstanceCountId = Shader.PropertyToID("_InstanceCount");

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J15: LodRange and ComputeDispatch, as their comments work them out.
+// LodRange and ComputeDispatch, as their comments work them out.
 public class HelperTests
 {
     static (float Start, float End) Unpack(float packed)

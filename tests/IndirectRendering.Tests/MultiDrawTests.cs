@@ -10,7 +10,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J9: shadow casters whose material resolves to a multi-draw material are drawn through GfxPluginMDI.
+// Shadow casters whose material resolves to a multi-draw material are drawn through GfxPluginMDI.
 public class MultiDrawTests : RendererTest
 {
     const int BaseEvent = 0x4D440000;

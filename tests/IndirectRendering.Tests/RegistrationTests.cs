@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J2 to J5 and J10: batch definitions, registrations, the IndirectInstance component, overrides
+// Batch definitions, registrations, the IndirectInstance component, overrides
 // and moves, read from the scatter dispatch that carries instance data to the GPU.
 public class RegistrationTests : RendererTest
 {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J1 and J14: a renderer's shaders come from the embedded bundle; the newest renderer is Current.
+// A renderer's shaders come from the embedded bundle; the newest renderer is Current.
 public class ShaderBundleTests
 {
     [Fact]

@@ -16,7 +16,7 @@ public class ShadowAndViewTests
             Assert.Equal(expected[i], actual[i], 4);
     }
 
-    // J15: the views' worked examples.
+    // The views' worked examples.
     [Fact]
     public void ViewsFromCameraPerspectiveAndSphere()
     {

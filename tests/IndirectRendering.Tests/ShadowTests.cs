@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J7 and J8: directional cascades and spot and point light shadows, read off the lights' command
+// Directional cascades and spot and point light shadows, read off the lights' command
 // buffers.
 public class ShadowTests : RendererTest
 {

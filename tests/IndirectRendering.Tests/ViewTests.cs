@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IndirectRendering.Tests;
 
-// J11, J12 and J13: queued views, views culled at once, and frame control.
+// Queued views, views culled at once, and frame control.
 public class ViewTests : RendererTest
 {
     // A batch ahead of each test's own, so an entry offset tells row * batch count + batch
