@@ -124,9 +124,9 @@ internal sealed class BatchCellGrid : IDisposable
         // Swap-remove on the cell list as well. When the cell is already last, it swaps with
         // itself and is then removed.
         cellByKey.Remove(cell.Key);
-        Cell moved2 = cells[^1];
-        cells[cell.Index] = moved2;
-        moved2.Index = cell.Index;
+        Cell lastCell = cells[^1];
+        cells[cell.Index] = lastCell;
+        lastCell.Index = cell.Index;
         cells.RemoveAt(cells.Count - 1);
     }
 

@@ -44,11 +44,11 @@ namespace IndirectRendering
             Vector3 center = Vector3.zero;
             for (int i = 0; i < 4; i++)
             {
-                Vector3 cameraNear = camera.transform.TransformPoint(nearFrustumCorners[i]);
-                Vector3 cameraFar = camera.transform.TransformPoint(farFrustumCorners[i]);
-                corners[i] = cameraNear;
-                corners[i + 4] = cameraFar;
-                center += cameraNear + cameraFar;
+                Vector3 worldNear = camera.transform.TransformPoint(nearFrustumCorners[i]);
+                Vector3 worldFar = camera.transform.TransformPoint(farFrustumCorners[i]);
+                corners[i] = worldNear;
+                corners[i + 4] = worldFar;
+                center += worldNear + worldFar;
             }
 
             // This is the average of the 8 corners. It lies inside the convex frustum and is used
@@ -107,7 +107,7 @@ namespace IndirectRendering
             // contains the edge swept along the light.
             Vector3 normal = Vector3.Cross(corners[second] - origin, extrusionDirection);
             // An edge parallel to the light gives no plane.
-            if (normal.sqrMagnitude < sqrPlaneEpsilon)
+            if (normal.sqrMagnitude < SqrPlaneEpsilon)
                 return;
 
             normal.Normalize();
@@ -133,7 +133,7 @@ namespace IndirectRendering
             // Winding does not matter here, because the normal is flipped toward center
             // afterwards.
             Vector3 normal = Vector3.Cross(second - first, third - first);
-            if (normal.sqrMagnitude < sqrPlaneEpsilon)
+            if (normal.sqrMagnitude < SqrPlaneEpsilon)
             {
                 plane = default;
                 return false;
@@ -150,6 +150,6 @@ namespace IndirectRendering
         /// This is PlaneEpsilon squared (0.001² ≈ 1e-6), compared against squared cross-product
         /// lengths.
         /// </summary>
-        const float sqrPlaneEpsilon = 1.0000001E-06f;
+        const float SqrPlaneEpsilon = PlaneEpsilon * PlaneEpsilon;
     }
 }

@@ -94,7 +94,7 @@ namespace IndirectRendering
                     NoteLocalShadowCasterChange(runtimeBatch, boundsMinimum, boundsMaximum);
                 GrowWorldBounds(runtimeBatch, boundsMinimum, boundsMaximum);
                 var data = new IndirectInstanceData
-                    { ObjectToWorld = (Matrix4x4)objectToWorld, WorldToObject = (Matrix4x4)moved.WorldToObject };
+                    { ObjectToWorld = objectToWorld, WorldToObject = moved.WorldToObject };
                 gpuInstances.Write(moved.Slot, data);
             }
         }

@@ -20,7 +20,7 @@ namespace IndirectRendering
     public struct IndirectView
     {
         /// <summary>An <see cref="LodScale"/> so large that every instance draws at LOD 0.</summary>
-        public const float Lod0Only = 3.4028235E+38f;
+        public const float Lod0Only = float.MaxValue;
 
         /// <summary><c>projection * view</c>.</summary>
         public Matrix4x4 CullingMatrix;
@@ -32,7 +32,7 @@ namespace IndirectRendering
         public float LodScale;
         /// <summary>A world sphere culled against.</summary>
         public Vector4 Sphere;
-        /// <summary>See <see cref="BatchFlags.ShadowCasters"/>. Always false for a player camera: receivers still matter there.</summary>
+        /// <summary>See <see cref="IndirectRendering.Burst.BatchCullFlags.ShadowCaster"/>. Always false for a player camera: receivers still matter there.</summary>
         public bool ShadowCastersOnly;
         /// <summary>World-space padding applied to the sphere-of-last-resort sphere test.</summary>
         public float CullPadding;

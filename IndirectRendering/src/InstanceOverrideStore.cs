@@ -8,8 +8,8 @@ namespace IndirectRendering
     /// <summary>
     /// One table of per-source GPU instance overrides. Each table supplies its own
     /// payload struct for its own mod; the renderer shares this allocation logic
-    /// without knowing what the payload means. An instance is routed at a table by
-    /// <see cref="IndirectInstance.OverrideStore"/>.
+    /// without knowing what the payload means. An instance is routed at a slot of the table by
+    /// <see cref="IndirectInstance.SetOverrideIndex"/>.
     /// </summary>
     public abstract class InstanceOverrideStore : IDisposable
     {
@@ -37,8 +37,7 @@ namespace IndirectRendering
         {
             // Uploads every slot up to the high-water mark, including reserved slot 0 and freed
             // slots.
-            if (Upload(highWaterMark)) return true; // Buffer changed: rebind the overridden draws.
-            return false;
+            return Upload(highWaterMark); // True when the buffer changed: rebind the overridden draws.
         }
         internal void Reset()
         {

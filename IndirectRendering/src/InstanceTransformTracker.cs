@@ -20,7 +20,7 @@ namespace IndirectRendering
             dispatcher.EnableTransformTracking<IndirectInstance>(ObjectDispatcher.TransformTrackingType.GlobalTRS);
 
             // A multi-map is used because one component id can own several slots.
-            slotsByInstanceId = new NativeParallelMultiHashMap<int, int>(MinimumCapacity, Allocator.Persistent);
+            slotsByComponentId = new NativeParallelMultiHashMap<int, int>(MinimumCapacity, Allocator.Persistent);
             moved = new NativeArray<MovedInstance>(MinimumCapacity, Allocator.Persistent, NativeArrayOptions.ClearMemory);
             movedCount = new NativeArray<int>(1, Allocator.Persistent, NativeArrayOptions.ClearMemory);
         }
@@ -43,14 +43,14 @@ namespace IndirectRendering
                 Untrack(slot);
             }
             slots[slot] = data;
-            slotsByInstanceId.Add(data.ComponentId, slot);
+            slotsByComponentId.Add(data.ComponentId, slot);
             trackedCount++;
         }
 
         internal InstanceSlot Untrack(int slot)
         {
             var old = slots[slot];
-            slotsByInstanceId.Remove(old.ComponentId, slot);
+            slotsByComponentId.Remove(old.ComponentId, slot);
             trackedCount--;
             slots[slot] = default;
             return old;
@@ -97,7 +97,7 @@ namespace IndirectRendering
             {
                 ComponentIds = changes.transformedID,
                 LocalToWorld = changes.localToWorldMatrices.Reinterpret<float4x4>(),
-                ComponentSlots = slotsByInstanceId,
+                ComponentSlots = slotsByComponentId,
                 Slots = slots,
                 BatchBoundsCenters = batchBoundsCenters,
                 BatchBoundsExtents = batchBoundsExtents,
@@ -110,7 +110,7 @@ namespace IndirectRendering
         }
         internal void Clear()
         {
-            slotsByInstanceId.Clear();
+            slotsByComponentId.Clear();
             trackedCount = 0;
             slots.DisposeIfCreated();
             // Drains pending changes so that moves from before Clear are not reported after it.
@@ -120,7 +120,7 @@ namespace IndirectRendering
         {
             dispatcher?.Dispose();
             dispatcher = null;
-            if (slotsByInstanceId.IsCreated) slotsByInstanceId.Dispose();
+            if (slotsByComponentId.IsCreated) slotsByComponentId.Dispose();
             slots.DisposeIfCreated();
             batchBoundsCenters.DisposeIfCreated();
             batchBoundsExtents.DisposeIfCreated();
@@ -131,7 +131,7 @@ namespace IndirectRendering
 
         const int MinimumCapacity = 256;
         // Maps each tracked component id to its slots.
-        NativeParallelMultiHashMap<int, int> slotsByInstanceId;
+        NativeParallelMultiHashMap<int, int> slotsByComponentId;
         int trackedCount;
         NativeArray<InstanceSlot> slots;
         NativeArray<float3> batchBoundsCenters;
