@@ -29,7 +29,7 @@ namespace IndirectRendering
             shader.SetVector(DepthSortCameraPositionId,
                 (Vector4)camera.transform.position);
             shader.SetVector(DepthSortBucketScaleId, bucketScale);
-            shader.SetBuffer(kernel, ShadowInputInstancesId, gpuInstances.Buffer);
+            shader.SetBuffer(kernel, InputInstancesId, gpuInstances.Buffer);
             shader.SetBuffer(kernel, BatchDataId, batchDataBuffer);
             shader.SetBuffer(kernel, IndirectArgumentsId, indirectArgumentsBuffer);
             shader.SetBuffer(kernel, CullVisibleInstanceIndicesId, visibleInstanceIndicesBuffer);
@@ -54,7 +54,7 @@ namespace IndirectRendering
             commandBuffer.SetComputeIntParam(shader, VisibleStrideId, visibleStride);
             commandBuffer.SetComputeIntParam(shader, ShadowCascadeCountId, shadowCascadeCount);
             commandBuffer.SetComputeBufferParam(
-                shader, kernel, ShadowInputInstancesId, gpuInstances.Buffer);
+                shader, kernel, InputInstancesId, gpuInstances.Buffer);
             commandBuffer.SetComputeBufferParam(shader, kernel, BatchDataId, batchDataBuffer);
             commandBuffer.SetComputeBufferParam(
                 shader, kernel, IndirectArgumentsId, indirectArgumentsBuffer);

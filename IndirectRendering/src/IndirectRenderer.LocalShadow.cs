@@ -196,7 +196,7 @@ namespace IndirectRendering
 
             light.AddCommandBuffer(LightEvent.AfterShadowMap, buffer.Buffer,
                 ShadowMapPass.All);
-            for (var face = 0; face < 6; face++)
+            for (var face = 0; face < PointShadowFaceCount; face++)
             {
                 buffer.FaceBuffers[face] ??= new CommandBuffer { name = "PRITAZO Indirect Local Shadow Face Draws" };
                 light.AddCommandBuffer(LightEvent.AfterShadowMap, buffer.FaceBuffers[face],
@@ -338,11 +338,11 @@ namespace IndirectRendering
                     PointShadowFaceFieldOfView, GetLocalShadowCullNearPlane(light),
                     light.range, 0).CullingMatrix, localShadowPlanesScratch);
                 var recordedPlanes = buffer.Views[face].LastCullPlanes;
-                for (var plane = 0; plane < recordedPlanes.Length; plane++)
+                for (var planeIndex = 0; planeIndex < recordedPlanes.Length; planeIndex++)
                 {
-                    var bounds = localShadowPlanesScratch[plane];
-                    bounds.distance += LocalShadowDepthBias + PointShadowCullPadding;
-                    recordedPlanes[plane] = bounds;
+                    var plane = localShadowPlanesScratch[planeIndex];
+                    plane.distance += LocalShadowDepthBias + PointShadowCullPadding;
+                    recordedPlanes[planeIndex] = plane;
                 }
             }
         }
@@ -458,14 +458,14 @@ namespace IndirectRendering
                     PointShadowCullPadding;
                 foreach (var change in localShadowCasterChanges)
                 {
-                    var (bounds, batchIndex) = change;
+                    var (bounds, sortKey) = change;
                     if (bounds.SqrDistance(buffer.LastCullPosition) >
                         influenceRadius * influenceRadius)
                         continue;
                     // Group keys are negative and skip the layer test.
-                    if (batchIndex >= 0 &&
+                    if (sortKey >= 0 &&
                         (buffer.RecordedCullingMask &
-                            (1 << runtimeBatches[batchIndex].ShadowRenderParams.layer)) == 0)
+                            (1 << runtimeBatches[sortKey].ShadowRenderParams.layer)) == 0)
                         continue;
                     for (var face = 0; face < buffer.ViewCount; face++)
                     {
@@ -474,10 +474,10 @@ namespace IndirectRendering
                             !GeometryUtility.TestPlanesAABB(faceView.LastCullPlanes, bounds))
                             continue;
 
-                        var index = faceView.RecordedDraws.BinarySearch(batchIndex);
+                        var index = faceView.RecordedDraws.BinarySearch(sortKey);
                         if (index >= 0)
                             continue;
-                        faceView.RecordedDraws.Insert(~index, batchIndex);
+                        faceView.RecordedDraws.Insert(~index, sortKey);
                         faceView.NeedsRecord = true;
                     }
                 }
@@ -639,7 +639,7 @@ namespace IndirectRendering
                 IsPoint ? FaceBuffers[face] : Buffer;
             internal readonly CommandBuffer Buffer = new CommandBuffer
                 { name = "PRITAZO Indirect Local Shadow Draws" };
-            internal readonly CommandBuffer[] FaceBuffers = new CommandBuffer[6];
+            internal readonly CommandBuffer[] FaceBuffers = new CommandBuffer[PointShadowFaceCount];
             internal int RecordedVersion = -1;
             internal readonly List<LocalShadowView> Views = new List<LocalShadowView>();
         }
@@ -649,7 +649,7 @@ namespace IndirectRendering
             internal bool NeedsRecord;
             internal List<int> RecordedDraws = new List<int>();
             internal readonly MultiDrawPass MultiDraw = new MultiDrawPass();
-            internal readonly Plane[] LastCullPlanes = new Plane[6];
+            internal readonly Plane[] LastCullPlanes = new Plane[ViewPlaneCount];
         }
     }
 }

@@ -150,7 +150,7 @@ namespace IndirectRendering
                 multiDrawCasters.BatchCount);
             commandBuffer.SetComputeIntParam(shader, MultiDrawGroupCountId,
                 multiDrawCasters.Groups.Count);
-            commandBuffer.SetComputeIntParam(shader, MultiDrawFirstViewId, 1);
+            commandBuffer.SetComputeIntParam(shader, MultiDrawFirstViewId, DirectionalShadowCullRow);
             commandBuffer.SetComputeIntParam(shader, BatchCountId, runtimeBatches.Count);
             commandBuffer.DispatchCompute(shader, kernel, shadowCascadeCount, 1, 1);
             RecordMultiDrawBarriers(commandBuffer);

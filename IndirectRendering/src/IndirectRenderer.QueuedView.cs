@@ -148,7 +148,7 @@ namespace IndirectRendering
             shader.SetInt(BatchCountId, batchCount);
             shader.SetInt(ViewCountId, viewDataCount);
             shader.SetInt(VisibleStrideId, visibleStride);
-            shader.SetBuffer(kernel, ShadowInputInstancesId, gpuInstances.Buffer);
+            shader.SetBuffer(kernel, InputInstancesId, gpuInstances.Buffer);
             shader.SetBuffer(kernel, BatchDataId, batchDataBuffer);
             shader.SetBuffer(kernel, CullVisibleInstanceIndicesId, visibleInstanceIndicesBuffer);
             shader.SetBuffer(kernel, IndirectArgumentsId, indirectArgumentsBuffer);

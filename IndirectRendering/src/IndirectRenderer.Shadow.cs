@@ -127,7 +127,7 @@ namespace IndirectRendering
                 commandBuffer, shader, shadowCascadeCount, shadowCascadeSpheresBuffer);
             var kernel = shaders.ShadowFrustumCullKernel;
             commandBuffer.SetComputeBufferParam(
-                shader, kernel, ShadowInputInstancesId, gpuInstances.Buffer);
+                shader, kernel, InputInstancesId, gpuInstances.Buffer);
             commandBuffer.SetComputeBufferParam(
                 shader, kernel, ShadowCullingPlanesId, shadowCullingPlanesBuffer);
             commandBuffer.SetComputeBufferParam(shader, kernel, BatchDataId, batchDataBuffer);
@@ -175,7 +175,7 @@ namespace IndirectRendering
                     runtimeBatch.ShadowRenderParams.material,
                     runtimeBatch.ShadowCasterPass, indirectArgumentsBuffer,
                     (viewIndex * runtimeBatches.Count + batchIndex) *
-                        (Marshal.SizeOf<GraphicsBuffer.IndirectDrawIndexedArgs>()),
+                        Marshal.SizeOf<GraphicsBuffer.IndirectDrawIndexedArgs>(),
                     GetViewMaterialProperties(runtimeBatch, viewIndex));
             }
         }
@@ -213,7 +213,7 @@ namespace IndirectRendering
             shadowCullParametersBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured,
                 1, Marshal.SizeOf<ShadowCullParameters>());
             shadowCullingPlanesBuffer = new GraphicsBuffer(GraphicsBuffer.Target.Structured,
-                18, 4 * sizeof(float));
+                DirectionalShadowVolume.MaxPlanes, 4 * sizeof(float));
             shadowDispatchArgumentsBuffer = new GraphicsBuffer(
                 GraphicsBuffer.Target.IndirectArguments, 3, sizeof(uint));
             // Forces the dispatch arguments to be uploaded into the new buffer.

@@ -146,7 +146,7 @@ namespace IndirectRendering
                     replacementMaterials.Get(renderParams.material, shader), 0,
                     indirectArgumentsBuffer,
                     (viewIndex * runtimeBatches.Count + batchIndex) *
-                        (Marshal.SizeOf<GraphicsBuffer.IndirectDrawIndexedArgs>()),
+                        Marshal.SizeOf<GraphicsBuffer.IndirectDrawIndexedArgs>(),
                     GetViewMaterialProperties(runtimeBatch, viewIndex));
             }
         }

@@ -47,7 +47,7 @@ namespace IndirectRendering
         /// cascades (row 1 + cascade index).
         /// </summary>
         private const int DirectionalShadowCullRow = 1;
-        private static readonly int ShadowInputInstancesId = 
+        private static readonly int InputInstancesId =
             Shader.PropertyToID("_InputInstances");
         private static readonly int ShadowCascadeSpheresId =
             Shader.PropertyToID("_ShadowCascadeSpheres");
@@ -215,7 +215,7 @@ namespace IndirectRendering
         /// One multi-draw pass per directional cascade, created up front for the maximum cascade
         /// count.
         /// </summary>
-        private IndirectRenderer.MultiDrawPass[] cascadeMultiDrawPasses =
+        private MultiDrawPass[] cascadeMultiDrawPasses =
             CreateMultiDrawPasses(MaxDirectionalCascades);
         private int[] multiDrawCountByGroupScratch = Array.Empty<int>();
         private MultiDraw.ParamsBlock multiDrawPrepareParams = new MultiDraw.ParamsBlock();
@@ -236,8 +236,8 @@ namespace IndirectRendering
         /// Random write register through which the cascade capture draw writes the sphere buffer.
         /// </summary>
         private const int ShadowCascadeCaptureWriteTarget = 1;
-        private IndirectRenderer.ShadowCullParameters[] shadowCullParameters =
-            new IndirectRenderer.ShadowCullParameters[1];
+        private ShadowCullParameters[] shadowCullParameters =
+            new ShadowCullParameters[1];
         /// <summary>
         /// Indirect dispatch group counts (x, y, z). EnsureShadowFixedBuffers resets x to 0 so the
         /// first upload into a new buffer always sees a change.
@@ -340,8 +340,8 @@ namespace IndirectRendering
         /// -1 until Render runs. CullViewsNow compares it with Time.frameCount.
         /// </summary>
         private int lastRenderedFrame = -1;
-        private readonly Plane[] cameraFrustumPlanes = new Plane[6];
-        private readonly Plane[] viewPlanes = new Plane[6];
+        private readonly Plane[] cameraFrustumPlanes = new Plane[ViewPlaneCount];
+        private readonly Plane[] viewPlanes = new Plane[ViewPlaneCount];
         /// <summary>
         /// Six planes per entry of views, packed as (normal, distance).
         /// </summary>
@@ -374,7 +374,7 @@ namespace IndirectRendering
             new List<(Bounds, int)>();
         private List<int> localShadowCulledDrawsScratch = new List<int>();
         private List<int> localShadowUnionDrawsScratch = new List<int>();
-        private readonly Plane[] localShadowPlanesScratch = new Plane[6];
+        private readonly Plane[] localShadowPlanesScratch = new Plane[ViewPlaneCount];
         /// <summary>
         /// Mark counter for the mark-and-sweep in CollectShadowedLights.
         /// </summary>
@@ -431,18 +431,18 @@ namespace IndirectRendering
             var firstView = viewsOnly ? 0 : 2;
             var viewCount = firstView + views.Count;
             var rowCount = viewRowCount;
-            NativeArrayX.EnsureCapacity(ref batchCullViews, viewCount, 16);
+            batchCullViews.EnsureCapacity(viewCount, 16);
             // Room for the camera frustum, 18 shadow volume planes (the capacity of
             // shadowCullingPlanesBuffer) and six planes per view.
-            NativeArrayX.EnsureCapacity(ref batchCullPlanes,
-                cameraFrustumPlanes.Length + 3 * 6 + views.Count * 6, 16);
-            NativeArrayX.EnsureCapacity(ref batchDraws, rowCount * batchCount, 16);
-            NativeArrayX.EnsureCapacity(ref batchDrawCounts, rowCount, 16);
-            NativeArrayX.EnsureCapacity(ref batchKeys, rowCount * batchCount, 16);
-            NativeArrayX.EnsureCapacity(ref batchKeyCounts, rowCount, 16);
-            NativeArrayX.EnsureCapacity(ref rowBounds, rowCount, 16);
+            batchCullPlanes.EnsureCapacity(cameraFrustumPlanes.Length
+                + DirectionalShadowVolume.MaxPlanes + views.Count * ViewPlaneCount, 16);
+            batchDraws.EnsureCapacity(rowCount * batchCount, 16);
+            batchDrawCounts.EnsureCapacity(rowCount, 16);
+            batchKeys.EnsureCapacity(rowCount * batchCount, 16);
+            batchKeyCounts.EnsureCapacity(rowCount, 16);
+            rowBounds.EnsureCapacity(rowCount, 16);
             UploadBatchCullFlags(batchCount);
-            NativeArrayX.EnsureCapacity(ref batchGroupCounts, rowCount * batchCullGroupCount, 16);
+            batchGroupCounts.EnsureCapacity(rowCount * batchCullGroupCount, 16);
 
             // Rows that no view writes this frame must still read as empty.
             for (var row = 0; row < rowCount; row++)
@@ -475,10 +475,10 @@ namespace IndirectRendering
                 var view = views[viewIndex];
                 // Sphere-only views and frustumless views get no planes here, so the job tests
                 // their sphere alone. The GPU view cull still receives their planes.
-                var planeCount = view.HasFrustum && !view.BatchCullSphereOnly ? 6 : 0;
+                var planeCount = view.HasFrustum && !view.BatchCullSphereOnly ? ViewPlaneCount : 0;
                 for (var plane = 0; plane < planeCount; plane++)
                 {
-                    var value = viewFrustumPlanes[viewIndex * 6 + plane];
+                    var value = viewFrustumPlanes[viewIndex * ViewPlaneCount + plane];
                     // Raising w by the padding moves each plane outward, widening the test.
                     value.w += view.CullPadding;
                     batchCullPlanes[planeStart + plane] = value;
@@ -576,9 +576,9 @@ namespace IndirectRendering
 
             batchCullFlagsDirtyStart = batchCount;
             batchCullGroupCount = multiDrawCasters.Groups.Count;
-            NativeArrayX.EnsureCapacity(ref batchCullFlags, batchCount, 16);
-            NativeArrayX.EnsureCapacity(ref batchCullGroups, batchCount, 16);
-            NativeArrayX.EnsureCapacity(ref batchCullLayerBits, batchCount, 16);
+            batchCullFlags.EnsureCapacity(batchCount, 16);
+            batchCullGroups.EnsureCapacity(batchCount, 16);
+            batchCullLayerBits.EnsureCapacity(batchCount, 16);
             NativeArray<BatchCullFlags>.Copy(batchCullFlagsSource, 0, batchCullFlags, 0, batchCount);
             NativeArray<int>.Copy(batchCullGroupsSource, 0, batchCullGroups, 0, batchCount);
             NativeArray<int>.Copy(batchCullLayerBitsSource, 0, batchCullLayerBits, 0, batchCount);
@@ -682,17 +682,17 @@ namespace IndirectRendering
         {
             CompleteBatchCull();
             culledBatchCount = 0;
-            NativeArrayX.DisposeIfCreated(ref batchCullViews);
-            NativeArrayX.DisposeIfCreated(ref batchCullPlanes);
-            NativeArrayX.DisposeIfCreated(ref batchCullFlags);
-            NativeArrayX.DisposeIfCreated(ref batchCullGroups);
-            NativeArrayX.DisposeIfCreated(ref batchCullLayerBits);
-            NativeArrayX.DisposeIfCreated(ref batchDraws);
-            NativeArrayX.DisposeIfCreated(ref batchDrawCounts);
-            NativeArrayX.DisposeIfCreated(ref batchKeys);
-            NativeArrayX.DisposeIfCreated(ref batchKeyCounts);
-            NativeArrayX.DisposeIfCreated(ref batchGroupCounts);
-            NativeArrayX.DisposeIfCreated(ref rowBounds);
+            batchCullViews.DisposeIfCreated();
+            batchCullPlanes.DisposeIfCreated();
+            batchCullFlags.DisposeIfCreated();
+            batchCullGroups.DisposeIfCreated();
+            batchCullLayerBits.DisposeIfCreated();
+            batchDraws.DisposeIfCreated();
+            batchDrawCounts.DisposeIfCreated();
+            batchKeys.DisposeIfCreated();
+            batchKeyCounts.DisposeIfCreated();
+            batchGroupCounts.DisposeIfCreated();
+            rowBounds.DisposeIfCreated();
             batchCells.Dispose();
         }
 
@@ -769,7 +769,7 @@ namespace IndirectRendering
             // Every buffer sized per view row has to be rebuilt once rows outgrow it.
             var viewsChanged = allocatedViewCapacity < viewCapacity;
             if ((visibleInstanceIndicesBuffer == null ||
-                    visibleStride < nextVisibleStride) | viewsChanged)
+                    visibleStride < nextVisibleStride) || viewsChanged)
             {
                 visibleInstanceIndicesBuffer?.Release();
                 // The stride only grows, so existing offsets always stay inside it.
@@ -786,7 +786,7 @@ namespace IndirectRendering
             }
 
             var nextBatchCapacity = Mathf.NextPowerOfTwo(Mathf.Max(1, batchCount));
-            if ((batchDataBuffer == null || batchCapacity < nextBatchCapacity) | viewsChanged)
+            if ((batchDataBuffer == null || batchCapacity < nextBatchCapacity) || viewsChanged)
             {
                 ReleaseBatchBuffers();
                 batchCapacity = Mathf.Max(batchCapacity, nextBatchCapacity);
@@ -1331,7 +1331,7 @@ namespace IndirectRendering
         /// throws InvalidCastException.
         /// </summary>
         public void UpdateOverride<T>(int overrideIndex, in T data) where T : struct =>
-            ((InstanceOverrideStore<T>)(object)overrideStore).Update(overrideIndex, in data);
+            ((InstanceOverrideStore<T>)overrideStore).Update(overrideIndex, in data);
         public void ReleaseOverride(int overrideIndex) => overrideStore.Release(overrideIndex);
 
         public void Dispose()

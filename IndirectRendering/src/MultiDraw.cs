@@ -108,7 +108,8 @@ namespace IndirectRendering
                 Marshal.WriteIntPtr(item, IndexBufferOffset, GetNativePointer(indexBuffer));
                 // Each indexed indirect argument entry is five 32-bit values, or 20 bytes. For
                 // example, firstDraw 3 gives byte offset 60.
-                Marshal.WriteInt32(item, ArgsOffsetBytesOffset, firstDraw * 20);
+                Marshal.WriteInt32(item, ArgsOffsetBytesOffset,
+                    firstDraw * GraphicsBuffer.IndirectDrawIndexedArgs.size);
                 Marshal.WriteInt32(item, MaxDrawCountOffset, drawCount);
                 Marshal.WriteInt32(item, IndexFormatOffset, 1);
                 Marshal.WriteInt32(item, TopologyOffset, (int)MeshTopology.Triangles);

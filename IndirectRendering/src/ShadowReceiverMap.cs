@@ -19,7 +19,8 @@ namespace IndirectRendering
         /// Room for at most four cascades: 87380 four-byte elements. The cascadeCount passed to
         /// Record must not exceed 4.
         /// </summary>
-        private const int MapElementCount = MapCascadeStride * 4;
+        private const int MapElementCount =
+            MapCascadeStride * IndirectRenderer.MaxDirectionalCascades;
         /// <summary>
         /// Each depth tile covers 16x16 screen pixels.
         /// </summary>
